@@ -1,0 +1,10 @@
+using System;
+
+namespace StreamBoss.Views.Jingles
+{
+    internal sealed class JingleBankSet
+    {
+        public string[][] Banks { get; set; } = Array.Empty<string[]>();
+        public string[][] Names { get; set; } = Array.Empty<string[]>();
+    }
+}

@@ -1,0 +1,3 @@
+namespace StreamBoss.Views.VideoPlayer;
+
+public record PlaylistItem(string Title, string Path);
