@@ -5,6 +5,6 @@ namespace StreamBoss.Views.LiveChat;
 /// </summary>
 /// <param name="Platform">Platform the message came from.</param>
 /// <param name="User">Associated username for this tagged message.</param>
-internal sealed record MessageTag(
+internal sealed record ChatUserTag(
     string Platform,
     string User);

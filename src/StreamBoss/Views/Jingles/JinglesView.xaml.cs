@@ -608,12 +608,13 @@ public partial class JinglesView : UserControl
     private void BtnStopAll_Click(object sender, RoutedEventArgs e)
     {
         Services.RadioEngineService.Instance.StopAllClips();
+        Services.RadioEngineService.Instance.StopJingle();
     }
 
     private void SliderMasterVol_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
         float vol = (float)(e.NewValue / 100.0);
-        Services.RadioEngineService.Instance.ClipVolume = vol;
+        Services.RadioEngineService.Instance.JinglePlayer.Volume = vol;
         if (TxtMasterVol != null)
             TxtMasterVol.Text = $"{(int)e.NewValue}%";
     }

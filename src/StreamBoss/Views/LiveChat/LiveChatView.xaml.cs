@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using StreamBoss.Services;
 using StreamBoss.Models;
+using ChatMessage = StreamBoss.Services.ChatMessage;
 
 namespace StreamBoss.Views.LiveChat
 {
