@@ -158,9 +158,9 @@ namespace StreamBoss.Services
                 Platform:  "Twitch",
                 User:      user,
                 Text:      text,
-                ColorHex:  "#9146FF",
-                Initial:   "T",
-                Timestamp: DateTime.Now
+                Color:     "#9146FF",
+                Icon:      "T",
+                Time:      DateTime.Now
             ));
         }
 
@@ -313,9 +313,9 @@ namespace StreamBoss.Services
                         Platform:  "YouTube",
                         User:      user,
                         Text:      text,
-                        ColorHex:  "#FF0000",
-                        Initial:   "▶",
-                        Timestamp: DateTime.Now
+                        Color:     "#FF0000",
+                        Icon:      "▶",
+                        Time:      DateTime.Now
                     ));
                 }
             }
@@ -406,9 +406,9 @@ namespace StreamBoss.Services
                         Platform:  "Facebook",
                         User:      user,
                         Text:      text,
-                        ColorHex:  "#1877F2",
-                        Initial:   "f",
-                        Timestamp: DateTime.Now
+                        Color:     "#1877F2",
+                        Icon:      "f",
+                        Time:      DateTime.Now
                     ));
                 }
             }

@@ -275,7 +275,7 @@ public sealed class CommercialsSchedulerService
         {
             Directory.CreateDirectory(Path.GetDirectoryName(DataPath)!);
 
-            var data = _spots.Select(s => new JingleSaveData(
+            var data = _spots.Select(s => new SpotData(
                 s.Name, s.Path, (long)s.Duration.TotalMilliseconds, s.PlayCount, s.Target, s.Sponsor, s.Priority,
                 s.Days, s.TimeStart, s.TimeEnd, s.DateFrom, s.DateTo)).ToList();
 
@@ -290,7 +290,7 @@ public sealed class CommercialsSchedulerService
         {
             if (!File.Exists(DataPath)) return;
 
-            var data = JsonSerializer.Deserialize<List<JingleSaveData>>(File.ReadAllText(DataPath));
+            var data = JsonSerializer.Deserialize<List<SpotData>>(File.ReadAllText(DataPath));
             if (data is null) return;
 
             foreach (var d in data)

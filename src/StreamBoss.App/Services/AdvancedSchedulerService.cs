@@ -363,7 +363,7 @@ public sealed class AdvancedSchedulerService
         var (path, name, source, duck, volume) = _announceQueue.Dequeue();
         _announcePlaying = true;
         RadioEngineService.Instance.JinglePlayer.Volume = volume;
-        RadioEngineService.Instance.PlayJingle(path, duck < 0 ? JingleMode.None : JingleMode.Duck,
+        RadioEngineService.Instance.PlayJingle(path, duck < 0 ? JingleMode.Solo : JingleMode.Duck,
             duck < 0 ? 0.22f : duck);
         PlaybackHistoryService.Instance.Add(name, source, "", path);
     }

@@ -721,8 +721,8 @@ public sealed class RadioEngineService : IDisposable
         string mount = settings.ActiveServerType is "SonicPanel" or "SHOUTcast v1" ? "/" : settings.ActiveServerMountpoint;
         bool ok = await svc.ConnectAsync(settings.ActiveServerHost, settings.ActiveServerPort, mount,
             settings.ActiveServerPassword, settings.ActiveServerUser,
-            type: settings.ActiveServerType,
-            maxRetries: 3, baseDelayMs: 1000);
+            serverType: settings.ActiveServerType,
+            maxAttempts: 3, retryDelayMs: 1000);
         Log.Information("Icecast connect: ok={Ok} host={Host}:{Port}{Mount} user={User} type={Type} — {Status}",
             ok, settings.ActiveServerHost, settings.ActiveServerPort, settings.ActiveServerMountpoint,
             settings.ActiveServerUser, settings.ActiveServerType, LastStreamError);

@@ -141,8 +141,7 @@ public sealed class WeatherVoiceService
             // Duck a 0 por defecto; 0.22 si el usuario eligió esperar a una
             // transición limpia.
             AdvancedSchedulerService.Instance.EnqueueAnnouncement(
-                wav, "Estado del tiempo", "Clima con voz", sweepDuck: Config.WaitForCleanTransition ? 0.22f : 0f,
-                clean: !Config.WaitForCleanTransition);
+                wav, "Estado del tiempo", "Clima con voz", duckFactor: Config.WaitForCleanTransition ? 0.22f : 0f);
             AdvancedSchedulerService.Instance.LogExternalActivity("Clima: " + Config.CityName);
             return (true, text);
         }

@@ -312,10 +312,10 @@ public sealed class MicrophoneService : IDisposable
 
     public static string[] GetDevices()
     {
-        int devices = WaveIn.DeviceCount;
+        int devices = WaveInEvent.DeviceCount;
         var result = new string[devices];
         for (int i = 0; i < devices; i++)
-            result[i] = WaveIn.GetCapabilities(i).ProductName;
+            result[i] = WaveInEvent.GetCapabilities(i).ProductName;
         return result;
     }
 
