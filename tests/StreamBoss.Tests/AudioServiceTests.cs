@@ -43,3 +43,22 @@ public class AudioServiceTests
         Assert.Equal(TimeSpan.Zero, deck.Position);
     }
 }
+
+public class PitchTests
+{
+    [Theory]
+    [InlineData(false, 550)]   // tipo cinta: más rápido y más agudo
+    [InlineData(true, 440)]    // key-lock: más rápido, mismo tono
+    public void RateSpeedsUpWithOrWithoutKeyLock(bool keyLock, double expectedHz)
+    {
+        var wav = TestFiles.Sine(TestFiles.NewDir(), "a.wav", 4.0);
+        using var deck = new AudioService { PitchRate = 1.25f, KeyLockEnabled = keyLock };
+        deck.Load(wav);
+        deck.Play();
+
+        var samples = TestFiles.Pull(deck.Output, 2.0);
+
+        Assert.Equal(expectedHz, TestFiles.ZeroCrossHz(samples[8820..], 2, 44100), 0);
+        Assert.InRange(deck.Position.TotalSeconds, 2.4, 2.7);   // 2 s de salida consumen ~2.5 s de pista
+    }
+}

@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// RadioEngineService, AppState y los demás servicios son únicos por proceso: las pruebas van de a una.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace StreamBoss.Tests;
 
 internal static class TestSetup

@@ -726,7 +726,7 @@ public sealed class RadioEngineService : IDisposable
         Log.Information("Icecast connect: ok={Ok} host={Host}:{Port}{Mount} user={User} type={Type} — {Status}",
             ok, settings.ActiveServerHost, settings.ActiveServerPort, settings.ActiveServerMountpoint,
             settings.ActiveServerUser, settings.ActiveServerType, LastStreamError);
-        if (!ok) { svc.Dispose(); return false; } // LastStreamError ya tiene la razón del servidor
+        if (!ok) { var reason = LastStreamError; svc.Dispose(); LastStreamError = reason; return false; } // LastStreamError ya tiene la razón del servidor (Dispose avisa "Desconectado")
         _icecast = svc;
 
         var format = WaveFormat.CreateIeeeFloatWaveFormat(44100, ResolveChannels());

@@ -1,0 +1,248 @@
+using System.Text;
+using StreamBoss.Models;
+using StreamBoss.Services;
+
+namespace StreamBoss.Tests;
+
+/// <summary>
+/// El motor de radio tal como lo usa la app (RadioEngineService.Instance), con la tarjeta de
+/// sonido sustituta de stubs/winmm tirando de la mezcla.
+/// </summary>
+public class EngineTests
+{
+    private static RadioEngineService Engine => RadioEngineService.Instance;
+
+    private static void Reset()
+    {
+        Engine.AutoDJ.Disable();
+        Engine.AutoDJ.ClearQueue();
+        Engine.DeckA.Stop(); Engine.DeckB.Stop();
+        Engine.CrossfaderPosition = 0.5f;
+    }
+
+    private static async Task Until(Func<bool> cond, int ms = 5000)
+    {
+        for (int t = 0; t < ms && !cond(); t += 20) await Task.Delay(20);
+        Assert.True(cond());
+    }
+
+    [Fact]
+    public async Task DecksPlayThroughTheCrossfaderIntoTheMaster()
+    {
+        Reset();
+        var dir = TestFiles.NewDir();
+        var a = TestFiles.Sine(dir, "Tema A.wav", 10, 440);
+        var b = TestFiles.Sine(dir, "Tema B.wav", 10, 660);
+        long masterBytes = 0;
+        Action<byte[], int> onMaster = (_, n) => Interlocked.Add(ref masterBytes, n);
+        Engine.MasterPcmAvailable += onMaster;
+        string? loaded = null;
+        Action<string, string, string, string> onLoaded = (deck, title, _, _) => loaded = deck + ":" + title;
+        Engine.DeckTrackLoaded += onLoaded;
+        try
+        {
+            AppState.RequestDeckLoad("A", a);
+            Engine.LoadDeck("B", b);
+            Assert.Equal(("B:Tema B", a), (loaded, Engine.DeckA.FilePath));
+            Assert.Equal("Tema A", Engine.MetaA.Title);
+
+            Engine.DeckA.Play();
+            await Until(() => Engine.PeakA > 0.3f && Engine.MasterPeak > 0.1f);
+            Assert.Equal(0f, Engine.PeakB);
+
+            Engine.DeckB.Play();
+            Engine.CrossfaderPosition = 0f;              // todo A
+            await Until(() => Engine.PeakB < 0.01f && Engine.PeakA > 0.3f);
+            Engine.CrossfaderPosition = 1f;              // todo B
+            await Until(() => Engine.PeakA < 0.01f && Engine.PeakB > 0.3f);
+            Assert.True(Interlocked.Read(ref masterBytes) > 0);
+        }
+        finally
+        {
+            Engine.MasterPcmAvailable -= onMaster;
+            Engine.DeckTrackLoaded -= onLoaded;
+            Reset();
+        }
+    }
+
+    [Fact]
+    public async Task GoesOnAirToIcecastAndUpdatesTheTitle()
+    {
+        Reset();
+        using var server = new FakeIcecast("clave");
+        var settings = new AppSettings
+        {
+            ActiveServerHost = "127.0.0.1", ActiveServerPort = server.Port,
+            ActiveServerMountpoint = "/radio", ActiveServerPassword = "clave"
+        };
+        var cur = AppSettingsService.Instance.Current;
+        (cur.ActiveServerHost, cur.ActiveServerPort, cur.ActiveServerMountpoint, cur.ActiveServerPassword) =
+            ("127.0.0.1", server.Port, "/radio", "clave");
+        var track = TestFiles.Sine(TestFiles.NewDir(), "Al aire.wav", 10);
+        Engine.LoadDeck("A", track);
+        Engine.DeckA.Play();
+        try
+        {
+            Assert.True(await Engine.StartStreamingAsync(settings));
+            Assert.True(Engine.IsStreaming);
+            Assert.Contains("Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("source:clave")), server.SourceRequests[0]);
+            await Until(() => Mp3.FrameCount(server.Body) > 5);
+
+            Engine.LoadDeck("A", track);                 // pista nueva al aire → metadatos
+            Assert.True(await server.MetadataArrived.WaitAsync(3000));
+            Assert.Contains("song=Deck%20A%20-%20Al%20aire", server.MetadataRequests[0]);
+
+            Engine.StopStreaming();
+            Assert.False(Engine.IsStreaming);
+            await Until(() => server.SourceClosed);
+        }
+        finally { Engine.StopStreaming(); Reset(); }
+    }
+
+    [Fact]
+    public async Task WrongPasswordIsRefusedWithTheReason()
+    {
+        using var server = new FakeIcecast("clave");
+        var settings = new AppSettings { ActiveServerHost = "127.0.0.1", ActiveServerPort = server.Port, ActiveServerPassword = "otra" };
+
+        Assert.False(await Engine.StartStreamingAsync(settings));
+
+        Assert.False(Engine.IsStreaming);
+        Assert.Contains("401", Engine.LastStreamError);
+    }
+
+    [Fact]
+    public async Task LocalRecordingWritesTheMixAsMp3()
+    {
+        Reset();
+        var dir = TestFiles.NewDir();
+        Engine.LoadDeck("A", TestFiles.Sine(dir, "a.wav", 10));
+        Engine.DeckA.Play();
+        var file = Path.Combine(dir, "grabaciones", "toma.mp3");
+        var rec = LocalRecordingService.Instance;
+        try
+        {
+            Assert.True(rec.Start(file, 128));
+            Assert.True(rec.IsRecording);
+            Assert.False(rec.Start(file, 128));          // una grabación a la vez
+            await Task.Delay(1500);
+            rec.Stop();
+        }
+        finally { rec.Stop(); Reset(); }
+
+        Assert.False(rec.IsRecording);
+        var bytes = File.ReadAllBytes(file);
+        int frames = Mp3.FrameCount(bytes);
+        Assert.InRange(frames * 1152 / 44100.0, 0.8, 2.0);   // ~1.5 s de mezcla, 44.1 kHz, 128 kbps
+    }
+
+    [Fact]
+    public async Task AutoDjPlaysTheQueueAcrossBothDecks()
+    {
+        Reset();
+        var dir = TestFiles.NewDir();
+        var tracks = new[] { "1.wav", "2.wav", "3.wav" }
+            .Select(n => new PlaylistItem { FilePath = TestFiles.Sine(dir, n, 0.4) }).ToList();
+        var order = new List<string>();
+        var ended = new ManualResetEventSlim();
+        Action<string> onPlay = d => { lock (order) order.Add(d + ":" + Path.GetFileName(Engine.AutoDJ == null ? "" : (d == "A" ? Engine.DeckA : Engine.DeckB).FilePath)); };
+        Engine.AutoDJ.PlayDeckRequested += onPlay;
+        Engine.AutoDJ.AutoDJEnded += ended.Set;
+        try
+        {
+            Engine.AutoDJ.Enable(tracks, "A", 0);
+            Assert.True(ended.Wait(8000));
+            Assert.Equal(new[] { "A:1.wav", "B:2.wav", "A:3.wav" }, order);
+        }
+        finally
+        {
+            Engine.AutoDJ.PlayDeckRequested -= onPlay;
+            Engine.AutoDJ.AutoDJEnded -= ended.Set;
+            Reset();
+        }
+    }
+
+    [Fact]
+    public async Task ClipsPlayAndReportTheirEnd()
+    {
+        var dir = TestFiles.NewDir();
+        var clip = TestFiles.Sine(dir, "clip.wav", 0.3);
+        var ended = new ManualResetEventSlim();
+
+        var (duration, handle) = Engine.PlayClipFile(clip, ended.Set);
+        Assert.NotNull(handle);
+        Assert.Equal(0.3, duration.TotalSeconds, 2);
+        Assert.True(ended.Wait(3000));
+
+        Assert.Equal((TimeSpan.Zero, null), Engine.PlayClipFile(Path.Combine(dir, "no-existe.wav")));
+
+        var cart = CartWallService.Instance;
+        var playing = new List<bool>();
+        Action<int, bool> onSlot = (i, p) => { if (i == 3) lock (playing) playing.Add(p); };
+        cart.SlotPlayingChanged += onSlot;
+        try
+        {
+            cart.AssignSlot(3, clip, "Aplauso");
+            Assert.Equal(0.3, cart.Trigger(3).TotalSeconds, 2);
+            Assert.True(cart.IsSlotPlaying(3));
+            await Until(() => !cart.IsSlotPlaying(3));
+            Assert.Equal(new[] { true, false }, playing);
+            Assert.Equal(TimeSpan.Zero, cart.Trigger(4));    // ranura vacía
+        }
+        finally { cart.SlotPlayingChanged -= onSlot; cart.ClearSlot(3); }
+    }
+
+    [Fact]
+    public async Task JingleDucksTheDecksAndRestoresThem()
+    {
+        Reset();
+        var dir = TestFiles.NewDir();
+        Engine.LoadDeck("A", TestFiles.Sine(dir, "musica.wav", 10));
+        Engine.DeckA.Play();
+        Engine.ApplyDeckVolumes();
+        float before = Engine.DeckA.Volume;
+        var states = new List<bool>();
+        Action<bool> onJingle = s => { lock (states) states.Add(s); };
+        Engine.JingleStateChanged += onJingle;
+        try
+        {
+            Engine.PlayJingle(TestFiles.Sine(dir, "jingle.wav", 0.6), JingleMode.Duck, 0.2f);
+            Assert.True(Engine.IsJinglePlaying);
+            await Until(() => Engine.DeckA.Volume < before * 0.3f);
+            await Until(() => !Engine.IsJinglePlaying);
+            await Until(() => Math.Abs(Engine.DeckA.Volume - before) < 0.02f);
+            Assert.Equal(new[] { true, false }, states);
+
+            Engine.PlayJingle(TestFiles.Sine(dir, "solo.wav", 0.4), JingleMode.Solo);   // solo: pausa los decks
+            Assert.True(Engine.DeckA.IsPaused);
+            await Until(() => Engine.DeckA.IsPlaying);
+        }
+        finally { Engine.JingleStateChanged -= onJingle; Engine.StopJingle(); Reset(); }
+    }
+}
+
+/// <summary>Cuenta las tramas MP3 (MPEG-1 Layer III, 44.1 kHz) siguiendo sus cabeceras.</summary>
+internal static class Mp3
+{
+    private static readonly int[] Kbps = { 0, 32, 40, 48, 56, 64, 80, 96, 112, 128, 160, 192, 224, 256, 320 };
+
+    public static int FrameCount(byte[] data)
+    {
+        int frames = 0;
+        for (int i = 0; i + 4 <= data.Length;)
+        {
+            if (data[i] == 0xFF && (data[i + 1] & 0xFE) == 0xFA && (data[i + 2] >> 2 & 3) == 0)
+            {
+                int br = data[i + 2] >> 4;
+                if (br is > 0 and < 15)
+                {
+                    frames++;
+                    i += 144 * Kbps[br] * 1000 / 44100 + (data[i + 2] >> 1 & 1);
+                    continue;
+                }
+            }
+            i++;
+        }
+        return frames;
+    }
+}
