@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Win32;
-using StreamBoss.Messaging;
 using StreamBoss.Models;
 using StreamBoss.Services;
 using StreamBoss.Services.Audio;

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.Messaging;
-using StreamBoss.Messaging;
 using StreamBoss.Models;
 using StreamBoss.Services;
 using StreamBoss.Utils;
@@ -281,7 +280,7 @@ public partial class EstudioView
             if (dragging) return;
 
             dragging = true;
-            var data = new DataObject(StreamBoss.Utils.DragDropHelper.ObjectFormat, r);
+            var data = new DataObject(StreamBoss.Utils.DragDropHelper.ObjectFormat, new[] { r.FilePath });
             DragDrop.DoDragDrop(row, data, DragDropEffects.Copy);
             dragging = false;
         };
@@ -302,6 +301,13 @@ public partial class EstudioView
             TextAlignment = alignment,
             VerticalAlignment = VerticalAlignment.Center
         };
+    }
+
+    // Clic en una fila: la pista entra al deck libre (el que no está sonando), sin cortar lo que sale al aire.
+    private void MediaBrowserRowPlay(MediaBrowserRow row)
+    {
+        if (string.IsNullOrEmpty(row.FilePath)) return;
+        RadioEngineService.Instance.LoadDeck(_deckA.IsPlaying ? "B" : "A", row.FilePath);
     }
 
     private static Button MakeMediaBrowserDeckBtn(string deck, uint rgb, string filePath)

@@ -190,8 +190,8 @@ namespace StreamBoss.Views.Estudio
                 var line = BuildSchedRow(
                     Path.GetFileNameWithoutExtension(f),
                     $"{info.CreationTime:dd/MM/yyyy HH:mm} · {info.Length / 1024.0 / 1024.0:0.0} MB",
-                    deleteMode: true,
-                    onDelete: () => { try { File.Delete(f); RefreshRecordingsList(); } catch { /* en uso / ya no está */ } });
+                    active: true,
+                    onRemove: () => { try { File.Delete(f); RefreshRecordingsList(); } catch { /* en uso / ya no está */ } });
                 PanelRecordings.Children.Add(line);
             }
         }

@@ -18,7 +18,6 @@ using WpfApplication = System.Windows.Application;
 using StreamBoss.Models;
 using StreamBoss.Services;
 using StreamBoss.Services.Audio;
-using StreamBoss.Views.Explorador;
 using MediaColors = System.Windows.Media.Colors;
 using MediaBrushes = System.Windows.Media.Brushes;
 
@@ -56,13 +55,16 @@ public partial class EstudioView : UserControl
     private Guid? _mediaBrowserPlaylistId;
     private DateTime? _recordingStartedAt;
     private List<WeatherVoiceService.CityResult> _weatherSearchResults = new();
-    private bool _loadingWeatherUI, _loadingLinerUI, _loadingHourUI;
+    private bool _loadingWeatherUI, _loadingLinerUI, _loadingHourUI, _loadingRecordingUI, _loadingRelayUI;
     private bool? _lastAutoDjOn;
     private bool _lastOnAir;
     private int _lastAutoDjQueueCount = -1;
     private Border? _selectedQuickAccessBtn;
     private readonly List<string> _activityLog = new();
     private readonly ToggleButton[] _relayDayButtons = new ToggleButton[7];
+    // Pestañas superiores y de Programación: botón i ↔ panel i (InitTopTabs / InitProgTabs).
+    private ToggleButton[]? _topTabButtons, _progTabButtons;
+    private StackPanel[]? _topTabPanels, _progTabPanels;
 
     public EstudioView()
     {

@@ -338,6 +338,8 @@ public partial class EstudioView
 
     private void LoadRelayFields()
     {
+        // Sin esta guarda, cada IsChecked de abajo dispara SaveRelayFields con los días aún sin cargar.
+        _loadingRelayUI = true;
         var r = RadioRelayService.Instance;
         TxtRelayName.Text           = r.Name;
         TxtRelayUrl.Text            = r.Url;
@@ -348,10 +350,12 @@ public partial class EstudioView
         TxtRelayEndTime.Text        = r.Schedule.End.ToString(@"hh\:mm");
         for (int i = 0; i < 7; i++)
             _relayDayButtons[i].IsChecked = r.Schedule.Days.Length > i && r.Schedule.Days[i];
+        _loadingRelayUI = false;
     }
 
     private void SaveRelayFields()
     {
+        if (_loadingRelayUI) return;
         var r      = RadioRelayService.Instance;
         r.Name           = TxtRelayName.Text.Trim();
         r.Url            = TxtRelayUrl.Text.Trim();
@@ -508,7 +512,7 @@ public partial class EstudioView
             string label = string.IsNullOrEmpty(drive.VolumeLabel)
                 ? drive.Name.TrimEnd('\\')
                 : $"{drive.VolumeLabel} ({drive.Name.TrimEnd('\\')})";
-            PanelBrowserItems.Children.Add(BuildBrowserRow(label, drive.Name, isDir: true, isDrive: true));
+            PanelBrowserItems.Children.Add(BuildBrowserRow(label, drive.Name, isFolder: true, isDrive: true));
         }
     }
 
