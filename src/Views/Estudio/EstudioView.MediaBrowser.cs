@@ -252,7 +252,7 @@ public partial class EstudioView
             var capturedPath = r.FilePath;
             fav.Click += (_, _) =>
             {
-                _libraryDb.TriggerFavEvent(capturedPath);
+                _libraryDb.ToggleFavorite(capturedPath);
                 RefreshMediaBrowser();
             };
             AddToColumn(6, fav);

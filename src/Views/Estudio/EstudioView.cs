@@ -153,7 +153,7 @@ public partial class EstudioView : System.Windows.Controls.UserControl, System.W
         if (items.Count == 0) { PanelAdBatches.Children.Add(TxtAdBatchesEmpty); return; }
         foreach (var a in items)
         {
-            string mode = a.ActivationMode == StreamBoss.Models.AdActivationMode.Time
+            string mode = a.ActivationMode == StreamBoss.Models.AdActivationMode.CadaNMinutos
                 ? $"cada {a.IntervalMinutes} min"
                 : $"cada {a.IntervalSongs} canciones";
             PanelAdBatches.Children.Add(BuildSchedRow(a.Name, $"{mode} · {a.SpotsPerBatch} spots · {a.TimeStart:hh\\:mm}-{a.TimeEnd:hh\\:mm}", a.Active,

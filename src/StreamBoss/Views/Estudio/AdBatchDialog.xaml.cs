@@ -97,7 +97,7 @@ namespace StreamBoss.Views.Estudio
             {
                 Name = TxtName.Text.Trim(),
                 FolderPath = TxtFolder.Text,
-                ActivationMode = esPorMinutos ? AdActivationMode.Minutes : AdActivationMode.Songs,
+                ActivationMode = esPorMinutos ? AdActivationMode.CadaNMinutos : AdActivationMode.CadaNCanciones,
                 IntervalMinutes = esPorMinutos ? interval : 20,
                 IntervalSongs = esPorMinutos ? 5 : interval,
                 SpotsPerBatch = spots,
