@@ -117,10 +117,10 @@ public partial class EstudioView
     #region Volume sliders
 
     private void SliderDeckAVol_ValueChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e) =>
-        _deckA.Volume = (float)(e.NewValue / 100.0);
+        RadioEngineService.Instance.ChannelVolumeA = (float)(e.NewValue / 100.0);
 
     private void SliderDeckBVol_ValueChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e) =>
-        _deckB.Volume = (float)(e.NewValue / 100.0);
+        RadioEngineService.Instance.ChannelVolumeB = (float)(e.NewValue / 100.0);
     #endregion
 
     private static System.Windows.Media.Brush GetBrush(string key) =>

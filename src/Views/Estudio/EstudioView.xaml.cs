@@ -280,9 +280,9 @@ public partial class EstudioView : UserControl
         {
             // Respeta la cola que ya armó "Agregar a lista" — no descarta y
             // re-arma la lista entera desde las Reglas.
-            dj.Resume();
             dj.CrossfadeSeconds = fadeSeconds;
             dj.SetActiveDeck(targetDeck);
+            dj.Resume();
         }
         else
         {

@@ -247,7 +247,7 @@ public partial class EstudioView : UserControl
         var meta = deck == "A" ? RadioEngineService.Instance.MetaA : RadioEngineService.Instance.MetaB;
         title.Text = engine.Duration > TimeSpan.Zero ? meta.Title : "Sin pista";
         ready.Text = engine.IsPlaying ? "REPRODUCIENDO" : "LISTO";
-        vol.Value = engine.Volume * 100;
+        vol.Value = (deck == "A" ? RadioEngineService.Instance.ChannelVolumeA : RadioEngineService.Instance.ChannelVolumeB) * 100;
         play.Content = engine.IsPlaying ? "⏸" : "▶";
     }
 
