@@ -31,7 +31,7 @@ public sealed class AudioService : IDisposable
     /// <summary>Se dispara al terminar la pista o al detenerla.</summary>
     public event Action? PlaybackStopped;
 
-    /// <summary>PCM IEEE float (44.1 kHz estéreo) de lo que suena, con el volumen aplicado.</summary>
+    /// <summary>PCM IEEE float (44.1 kHz estéreo) de cada bloque que pide la mezcla (silencio si no suena), con el volumen aplicado.</summary>
     public event Action<byte[], int>? PcmAvailable;
 
     public string FilePath { get; private set; } = "";
@@ -168,12 +168,11 @@ public sealed class AudioService : IDisposable
                 if (playing) owner._pitch!.Read(buffer, offset, count);
                 else Array.Clear(buffer, offset, count);
             }
-            if (!playing) return count;
-
             float vol = owner.Volume;
-            if (vol != 1f)
+            if (playing && vol != 1f)
                 for (int i = 0; i < count; i++) buffer[offset + i] *= vol;
 
+            // También en silencio: el mezclador de la TX de TV toma el ritmo de estos bloques.
             var pcm = owner.PcmAvailable;
             if (pcm != null)
             {

@@ -766,7 +766,7 @@ namespace StreamBoss.Views.TvVideo
         {
             Dispatcher.InvokeAsync(() =>
             {
-                int n = AppState.Listeners;
+                int n = AppState.TvViewers;
                 TxtViewerCount.Text = n > 0 ? $"{n:N0} viewers" : "— viewers";
             });
         }

@@ -604,8 +604,9 @@ public partial class MediaLibraryView : UserControl
         // Botón reproducir
         var playBtn = MakeIconBtn("▶", "Reproducir en Video Player", () =>
         {
-            AppState.RequestDeckLoad("TV", entry.Url);
             AppState.RequestNavigation("VideoPlayer");
+            Dispatcher.InvokeAsync(() => AppState.RequestDeckLoad("TV", entry.Url),
+                System.Windows.Threading.DispatcherPriority.Loaded);
         });
         AddCell(grid, 4, playBtn);
 
@@ -627,8 +628,9 @@ public partial class MediaLibraryView : UserControl
         border.MouseLeftButtonDown += (_, e) =>
         {
             if (e.ClickCount != 2) return;
-            AppState.RequestDeckLoad("TV", entry.Url);
             AppState.RequestNavigation("VideoPlayer");
+            Dispatcher.InvokeAsync(() => AppState.RequestDeckLoad("TV", entry.Url),
+                System.Windows.Threading.DispatcherPriority.Loaded);
         };
         return border;
     }
@@ -649,7 +651,12 @@ public partial class MediaLibraryView : UserControl
         AddCell(grid, 5, RightMuted(FormatDur(item.Duration)));
 
         if (item.IsVideo)
-            AddCell(grid, 6, MakeIconBtn("▶", "Reproducir", () => AppState.RequestDeckLoad("TV", item.FilePath)));
+            AddCell(grid, 6, MakeIconBtn("▶", "Reproducir", () =>
+            {
+                AppState.RequestNavigation("VideoPlayer");
+                Dispatcher.InvokeAsync(() => AppState.RequestDeckLoad("TV", item.FilePath),
+                    System.Windows.Threading.DispatcherPriority.Loaded);
+            }));
         else
         {
             AddCell(grid, 6, MakeIconBtn("▶", "Previsualizar", () => PlayPreview(item.FilePath, item.Title, item.Artist)));
@@ -668,7 +675,7 @@ public partial class MediaLibraryView : UserControl
         };
         removeBtn.Click += (_, _) =>
         {
-            PlaylistService.Instance.RemoveItem(playlistId, num - 1);
+            PlaylistService.Instance.RemoveItem(playlistId, PlaylistService.Instance.GetById(playlistId)?.Items.IndexOf(item) ?? -1);
             FilterAndRender();
         };
         AddCell(grid, 9, removeBtn);
@@ -810,7 +817,12 @@ public partial class MediaLibraryView : UserControl
         var ctx = new ContextMenu();
 
         var mnSendTV = new MenuItem { Header = "📺 Enviar a TV Video" };
-        mnSendTV.Click += (_, _) => AppState.RequestDeckLoad("TV", video.FilePath);
+        mnSendTV.Click += (_, _) =>
+        {
+            AppState.RequestNavigation("TvVideo");
+            Dispatcher.InvokeAsync(() => AppState.RequestDeckLoad("TV", video.FilePath),
+                System.Windows.Threading.DispatcherPriority.Loaded);
+        };
 
         var mnAddPl = new MenuItem { Header = "Agregar a playlist..." };
         ctx.Opened += (_, _) =>

@@ -141,9 +141,12 @@ namespace StreamBoss.Services
             PlaybackStateChanged?.Invoke(false);
         }
 
+        private bool _stopping; // Stop manual: el PlaybackStopped que dispara no pasa a la siguiente
+
         public void Stop()
         {
-            Player.Stop();
+            _stopping = true;
+            try { Player.Stop(); } finally { _stopping = false; }
             PlaybackStateChanged?.Invoke(false);
         }
 
@@ -162,6 +165,7 @@ namespace StreamBoss.Services
 
         private void OnTrackEnded()
         {
+            if (_stopping) return;
             if (RepeatMode == AuxRepeatMode.RepeatOne && CurrentIndex is int ri)
             {
                 PlayAt(ri);
