@@ -278,7 +278,8 @@ public partial class RadioDJView : UserControl
             string capturedPath = r.FilePath;
             favBtn.Click += (_, _) =>
             {
-                PlaybackHistoryService.Instance.ToggleFavoriteInLibrary(capturedPath);
+                _libraryDb.ToggleFavorite(capturedPath);
+                RefreshBrowser();
             };
             cell(6, favBtn);
         }

@@ -407,6 +407,30 @@ public partial class RadioDJView : UserControl
         e.Handled = true;
     }
 
+    // Teclado (ventana entera): Q…N tocan los pads de batería/sonidos; 1-8 saltan al hot cue
+    // del Deck A y Shift+1-8 al del Deck B. No actúa mientras se escribe en un TextBox.
+    private void OnHotCueKey(object sender, KeyEventArgs e)
+    {
+        if (Keyboard.FocusedElement is TextBox) return;
+        if ((Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Alt)) != 0) return;
+
+        foreach (var (key, sample) in _drumPadKeys)
+        {
+            if (e.Key != key) continue;
+            RadioEngineService.Instance.PlayOneShotStereo(MakeDrum(sample));
+            e.Handled = true;
+            return;
+        }
+
+        int idx = e.Key - Key.D1;
+        if (idx is < 0 or > 7) return;
+        string deck = (Keyboard.Modifiers & ModifierKeys.Shift) != 0 ? "B" : "A";
+        if ((deck == "A" ? _cueA : _cueB)[idx] is not TimeSpan target) return;
+        (deck == "A" ? _deckA : _deckB).Seek(target);
+        UpdateDeckDisplay(deck);
+        e.Handled = true;
+    }
+
     private static void SetCueBtnMarked(Border btn, TimeSpan pos)
     {
         btn.BorderThickness = new System.Windows.Thickness(2);

@@ -13,8 +13,6 @@ using Microsoft.Win32;
 using LibVLCSharp.Shared;
 using Ellipse = System.Windows.Shapes.Ellipse;
 using Rectangle = System.Windows.Shapes.Rectangle;
-using StreamBoss.Audio;
-using StreamBoss.Helpers;
 using StreamBoss.Models;
 using StreamBoss.Services;
 
@@ -67,7 +65,7 @@ namespace StreamBoss.Views.RadioDJ
             return (al * n, -al * n, -2 * c * n, (1 - al) * n);
         }
 
-        internal static TextBlock MutedText(string text, TextAlignment align = TextAlignment.Left)
+        internal static TextBlock MakeCell(string text, TextAlignment align = TextAlignment.Left)
         {
             return new TextBlock
             {

@@ -414,6 +414,25 @@ namespace StreamBoss.Views.RadioDJ
             BtnFxOn.FontWeight = isOn ? FontWeights.Bold : FontWeights.Normal;
         }
 
+        // Perillas DEPTH / RESO / WET del efecto a la vista: rueda del ratón, pasos de 5 %.
+        private void FxKnob_MouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
+        {
+            if (sender is not FrameworkElement { Tag: string param }) return;
+            string tag = FxTags[_fxIndex];
+            var (depth, reso, wet) = GetFxParams(tag);
+            float step = e.Delta > 0 ? 0.05f : -0.05f;
+            var engine = RadioEngineService.Instance;
+            switch (param)
+            {
+                case "DEPTH": depth = Math.Clamp(depth + step, 0f, 1f); engine.SetEffectDepth(tag, depth);    break;
+                case "RESO":  reso  = Math.Clamp(reso  + step, 0f, 1f); engine.SetEffectResonance(tag, reso); break;
+                case "WET":   wet   = Math.Clamp(wet   + step, 0f, 1f); engine.SetEffectDryWet(tag, wet);     break;
+            }
+            _fxParams[tag] = (depth, reso, wet);
+            RefreshFxCarousel();
+            e.Handled = true;
+        }
+
         private void BtnFxPrev_Click(object sender, RoutedEventArgs e) { _fxIndex = (_fxIndex - 1 + FxTags.Length) % FxTags.Length; RefreshFxCarousel(); }
         private void BtnFxNext_Click(object sender, RoutedEventArgs e) { _fxIndex = (_fxIndex + 1) % FxTags.Length; RefreshFxCarousel(); }
 

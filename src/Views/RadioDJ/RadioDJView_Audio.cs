@@ -329,6 +329,102 @@ namespace StreamBoss.Views.RadioDJ
             }
         }
 
+        // Intercala dos canales mono en un buffer estéreo (L,R,L,R…) para PlayOneShotStereo.
+        private static float[] Interleave(float[] left, float[] right)
+        {
+            int n   = Math.Min(left.Length, right.Length);
+            var buf = new float[n * 2];
+            for (int i = 0; i < n; i++)
+            {
+                buf[2 * i]     = left[i];
+                buf[2 * i + 1] = right[i];
+            }
+            return buf;
+        }
+
+        // Copia del canal retrasada unos milisegundos (efecto Haas): abre la imagen estéreo.
+        private static float[] HaasDelay(float[] src, double delayMs)
+        {
+            int d   = (int)(delayMs * 44.1);
+            var buf = new float[src.Length];
+            for (int i = d; i < src.Length; i++) buf[i] = src[i - d];
+            return buf;
+        }
+
+        // Ruido metálico estilo 808: seis cuadradas desafinadas sobre baseFreq + ruido blanco,
+        // pasa-banda en bandFreq y envolvente exp(-t/decay). Mono, n muestras a 44.1 kHz.
+        private static float[] MetallicNoise(int n, double baseFreq, double decay, Random rnd, double bandFreq)
+        {
+            double[] ratios = [1.0, 1.4471, 1.6170, 1.9265, 2.5028, 2.6637];
+            var (b0, b2, a1, a2) = BandPassCoefficients(bandFreq, 1.2);
+            var buf = new float[n];
+            double x1 = 0, x2 = 0, y1 = 0, y2 = 0;
+            for (int i = 0; i < n; i++)
+            {
+                double t = i / 44100.0, sq = 0;
+                foreach (var r in ratios) sq += Math.Sin(2.0 * Math.PI * baseFreq * r * t) >= 0 ? 1.0 : -1.0;
+                double x = sq / ratios.Length * 0.6 + (rnd.NextDouble() * 2.0 - 1.0) * 0.4;
+                double y = b0 * x + b2 * x2 - a1 * y1 - a2 * y2;
+                x2 = x1; x1 = x; y2 = y1; y1 = y;
+                buf[i] = (float)(y * 2.0 * Math.Exp(-t / decay));
+            }
+            return buf;
+        }
+
+        // ── Pads: batería/sonidos sintetizados y samples en Sample0-3 ──────────
+        private void DrumPad_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            if (sender is System.Windows.FrameworkElement { Tag: string sample })
+                RadioEngineService.Instance.PlayOneShotStereo(MakeDrum(sample));
+        }
+
+        private static AudioService GetSampleSvc(int i) => i switch
+        {
+            0 => RadioEngineService.Instance.Sample0,
+            1 => RadioEngineService.Instance.Sample1,
+            2 => RadioEngineService.Instance.Sample2,
+            _ => RadioEngineService.Instance.Sample3,
+        };
+
+        // Clic: pad vacío → elegir archivo; sonando → parar; cargado → tocar desde el inicio.
+        private void SamplePad_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            if (sender is not System.Windows.Controls.Button btn || !int.TryParse(btn.Tag?.ToString(), out int i)) return;
+            var svc = GetSampleSvc(i);
+            if (svc.IsPlaying) { svc.Stop(); return; }
+            if (string.IsNullOrEmpty(svc.FilePath) && !LoadSample(btn, i)) return;
+            svc.Play();
+            btn.FontWeight = System.Windows.FontWeights.Bold;
+        }
+
+        // Clic derecho: cambiar el archivo del pad.
+        private void SamplePad_RightClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (sender is System.Windows.Controls.Button btn && int.TryParse(btn.Tag?.ToString(), out int i))
+                LoadSample(btn, i);
+            e.Handled = true;
+        }
+
+        private bool LoadSample(System.Windows.Controls.Button btn, int i)
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog {
+                Title  = $"Cargar sample {i + 1}",
+                Filter = "Audio|*.mp3;*.wav;*.flac;*.ogg;*.m4a;*.aac;*.wma;*.opus|Todos|*.*"
+            };
+            if (dlg.ShowDialog() != true) return false;
+            var svc = GetSampleSvc(i);
+            try { svc.Load(dlg.FileName); }
+            catch (Exception ex) { Serilog.Log.Warning(ex, "Sample {Idx}: no se pudo cargar {Path}", i, dlg.FileName); return false; }
+            btn.Content = Path.GetFileNameWithoutExtension(dlg.FileName);
+            btn.FontWeight = System.Windows.FontWeights.Normal;
+            if (_sampleStoppedHandlers[i] == null)
+            {
+                _sampleStoppedHandlers[i] = () => Dispatcher.InvokeAsync(() => btn.FontWeight = System.Windows.FontWeights.Normal);
+                svc.PlaybackStopped += _sampleStoppedHandlers[i];
+            }
+            return true;
+        }
+
         // ── Player logic ─────────────────────────────────────────────────────
         private void LoadDeck(string deck)
         {
