@@ -11,7 +11,6 @@ namespace StreamBoss.Tests;
 // (su mixer y el ducking de los decks): en Linux necesitan el sustituto de winmm de stubs/.
 // La decodificación del stream (Media Foundation) es solo de Windows y no se prueba: la URL
 // apunta a un puerto cerrado de 127.0.0.1, así que el lector falla en ambos sistemas.
-[Collection("RadioEngine")]
 public sealed class RelayTests : IDisposable
 {
     private static readonly string[] DayNames = { "lunes", "martes", "miércoles", "jueves", "viernes", "sábado", "domingo" };
