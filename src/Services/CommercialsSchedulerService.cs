@@ -12,8 +12,6 @@ namespace StreamBoss.Services;
 // C1 — Comerciales / Programmatic Scheduling
 public sealed class CommercialsSchedulerService
 {
-    public static readonly CommercialsSchedulerService Instance = new();
-
     private static readonly string DataPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "StreamBoss", "commercials.json");
@@ -36,6 +34,9 @@ public sealed class CommercialsSchedulerService
     public event Action? SpotsChanged;
     public event Action? SchedulerStateChanged;
     public event Action? NowPlayingChanged;
+
+    // Después de los estáticos que usa el constructor (Load): se inicializan en orden.
+    public static readonly CommercialsSchedulerService Instance = new();
 
     private CommercialsSchedulerService()
     {

@@ -15,8 +15,6 @@ namespace StreamBoss.Services;
 /// </summary>
 public sealed class LocalRecordingService : IDisposable
 {
-    public static readonly LocalRecordingService Instance = new();
-
     public event Action? RecordingStateChanged;
 
     public bool IsRecording { get; private set; }
@@ -31,6 +29,9 @@ public sealed class LocalRecordingService : IDisposable
     private Task? _writerTask;
     private LameMP3FileWriter? _writer;
     private FileStream? _fileStream;
+
+    // Después de los estáticos que usa el constructor (Load): se inicializan en orden.
+    public static readonly LocalRecordingService Instance = new();
 
     private LocalRecordingService()
     {

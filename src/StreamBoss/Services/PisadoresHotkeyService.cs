@@ -21,8 +21,6 @@ public sealed class PisadoresHotkeyService
     public const int SlotCount = 10;
     public static readonly string[] SlotLabels = ["1","2","3","4","5","6","7","8","9","0"];
 
-    public static readonly PisadoresHotkeyService Instance = new();
-
     public IReadOnlyList<PisadorSlot> Slots { get; }
 
     public int  DuckToPercent   { get; private set; } = 25;
@@ -32,6 +30,9 @@ public sealed class PisadoresHotkeyService
 
     private static readonly string SavePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "StreamBoss", "pisadores_hotkey.json");
+
+    // Después de los estáticos que usa el constructor (Load): se inicializan en orden.
+    public static readonly PisadoresHotkeyService Instance = new();
 
     private PisadoresHotkeyService()
     {

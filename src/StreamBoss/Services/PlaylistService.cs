@@ -10,8 +10,6 @@ namespace StreamBoss.Services;
 /// </summary>
 public sealed class PlaylistService
 {
-    public static readonly PlaylistService Instance = new();
-
     private static readonly string SavePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "StreamBoss", "playlists.json");
@@ -19,6 +17,9 @@ public sealed class PlaylistService
     private List<Playlist> _playlists = new();
 
     public static event Action? PlaylistsChanged;
+
+    // Después de los estáticos que usa el constructor (Load): se inicializan en orden.
+    public static readonly PlaylistService Instance = new();
 
     private PlaylistService()
     {

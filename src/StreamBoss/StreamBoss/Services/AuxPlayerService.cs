@@ -21,7 +21,6 @@ namespace StreamBoss.Services
     /// </summary>
     public sealed class AuxPlayerService
     {
-        public static readonly AuxPlayerService Instance = new();
         private static readonly string SavePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "StreamBoss", "auxplayer.json");
@@ -45,6 +44,9 @@ namespace StreamBoss.Services
         public event Action? QueueChanged;
         public event Action<int?>? TrackChanged;
         public event Action<bool>? PlaybackStateChanged;
+
+        // Después de los estáticos que usa el constructor (Load): se inicializan en orden.
+        public static readonly AuxPlayerService Instance = new();
 
         private AuxPlayerService()
         {

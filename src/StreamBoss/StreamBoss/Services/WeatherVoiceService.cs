@@ -25,8 +25,6 @@ namespace StreamBoss.Services;
 /// </summary>
 public sealed class WeatherVoiceService
 {
-    public static readonly WeatherVoiceService Instance = new();
-
     private static readonly string SavePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "StreamBoss", "weather_voice.json");
@@ -40,6 +38,9 @@ public sealed class WeatherVoiceService
 
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(15) };
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(30) };
+
+    // Después de los estáticos que usa el constructor (Load): se inicializan en orden.
+    public static readonly WeatherVoiceService Instance = new();
 
     private WeatherVoiceService()
     {
