@@ -12,8 +12,6 @@ namespace StreamBoss.Services;
 // C1 — Comerciales / Programmatic Scheduling
 public sealed class CommercialsSchedulerService
 {
-    public static readonly CommercialsSchedulerService Instance = new();
-
     private static readonly string DataPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "StreamBoss", "commercials.json");
@@ -36,6 +34,9 @@ public sealed class CommercialsSchedulerService
     public event Action? SpotsChanged;
     public event Action? SchedulerStateChanged;
     public event Action? NowPlayingChanged;
+
+    // Después de los estáticos que usa el constructor (Load): se inicializan en orden.
+    public static readonly CommercialsSchedulerService Instance = new();
 
     private CommercialsSchedulerService()
     {
@@ -275,7 +276,7 @@ public sealed class CommercialsSchedulerService
         {
             Directory.CreateDirectory(Path.GetDirectoryName(DataPath)!);
 
-            var data = _spots.Select(s => new JingleSaveData(
+            var data = _spots.Select(s => new SpotData(
                 s.Name, s.Path, (long)s.Duration.TotalMilliseconds, s.PlayCount, s.Target, s.Sponsor, s.Priority,
                 s.Days, s.TimeStart, s.TimeEnd, s.DateFrom, s.DateTo)).ToList();
 
@@ -290,7 +291,7 @@ public sealed class CommercialsSchedulerService
         {
             if (!File.Exists(DataPath)) return;
 
-            var data = JsonSerializer.Deserialize<List<JingleSaveData>>(File.ReadAllText(DataPath));
+            var data = JsonSerializer.Deserialize<List<SpotData>>(File.ReadAllText(DataPath));
             if (data is null) return;
 
             foreach (var d in data)

@@ -721,12 +721,12 @@ public sealed class RadioEngineService : IDisposable
         string mount = settings.ActiveServerType is "SonicPanel" or "SHOUTcast v1" ? "/" : settings.ActiveServerMountpoint;
         bool ok = await svc.ConnectAsync(settings.ActiveServerHost, settings.ActiveServerPort, mount,
             settings.ActiveServerPassword, settings.ActiveServerUser,
-            type: settings.ActiveServerType,
-            maxRetries: 3, baseDelayMs: 1000);
+            serverType: settings.ActiveServerType,
+            maxAttempts: 3, retryDelayMs: 1000);
         Log.Information("Icecast connect: ok={Ok} host={Host}:{Port}{Mount} user={User} type={Type} — {Status}",
             ok, settings.ActiveServerHost, settings.ActiveServerPort, settings.ActiveServerMountpoint,
             settings.ActiveServerUser, settings.ActiveServerType, LastStreamError);
-        if (!ok) { svc.Dispose(); return false; } // LastStreamError ya tiene la razón del servidor
+        if (!ok) { var reason = LastStreamError; svc.Dispose(); LastStreamError = reason; return false; } // LastStreamError ya tiene la razón del servidor (Dispose avisa "Desconectado")
         _icecast = svc;
 
         var format = WaveFormat.CreateIeeeFloatWaveFormat(44100, ResolveChannels());

@@ -21,7 +21,6 @@ namespace StreamBoss.Services
     /// </summary>
     public sealed class AuxPlayerService
     {
-        public static readonly AuxPlayerService Instance = new();
         private static readonly string SavePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "StreamBoss", "auxplayer.json");
@@ -45,6 +44,9 @@ namespace StreamBoss.Services
         public event Action? QueueChanged;
         public event Action<int?>? TrackChanged;
         public event Action<bool>? PlaybackStateChanged;
+
+        // Después de los estáticos que usa el constructor (Load): se inicializan en orden.
+        public static readonly AuxPlayerService Instance = new();
 
         private AuxPlayerService()
         {
@@ -141,9 +143,12 @@ namespace StreamBoss.Services
             PlaybackStateChanged?.Invoke(false);
         }
 
+        private bool _stopping; // Stop manual: el PlaybackStopped que dispara no pasa a la siguiente
+
         public void Stop()
         {
-            Player.Stop();
+            _stopping = true;
+            try { Player.Stop(); } finally { _stopping = false; }
             PlaybackStateChanged?.Invoke(false);
         }
 
@@ -162,6 +167,7 @@ namespace StreamBoss.Services
 
         private void OnTrackEnded()
         {
+            if (_stopping) return;
             if (RepeatMode == AuxRepeatMode.RepeatOne && CurrentIndex is int ri)
             {
                 PlayAt(ri);
