@@ -494,7 +494,7 @@ public partial class SettingsView : UserControl
             // Un único intento de handshake para que un host accesible pero
             // sin servidor escuchando falle rápido en la UI.
             success = await svc.ConnectAsync(host, port, mount, pwd, user, "audio/mpeg", serverType,
-                handshakeMaxAttempts: 1, postConnectMaxRetries: 6, retryDelayMs: 2500);
+                maxAttempts: 1, retryDelayMs: 2500);
             svc.Disconnect();
         }
         catch (Exception ex)
