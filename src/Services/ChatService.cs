@@ -185,7 +185,8 @@ namespace StreamBoss.Services
                              $"&part=liveStreamingDetails" +
                              $"&key={Uri.EscapeDataString(_ytApiKey)}";
 
-                string json = await _http.GetStringAsync(url);
+                // Con el código de error de la API (400/403) el motivo viene en el JSON: se lee igual.
+                string json = await (await _http.GetAsync(url)).Content.ReadAsStringAsync();
                 var root = JsonNode.Parse(json);
 
                 if (root?["error"] is JsonNode err)
@@ -283,7 +284,7 @@ namespace StreamBoss.Services
                                  ? ""
                                  : $"&pageToken={Uri.EscapeDataString(_ytPageToken)}");
 
-                string json = await _http.GetStringAsync(url);
+                string json = await (await _http.GetAsync(url)).Content.ReadAsStringAsync();
                 _ytFailCount = 0;
                 var   root  = JsonNode.Parse(json);
 
