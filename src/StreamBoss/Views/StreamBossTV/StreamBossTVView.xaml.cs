@@ -598,6 +598,18 @@ public partial class StreamBossTVView : UserControl
         return lb;
     }
 
+    private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if (child is T found) return found;
+            var deeper = FindVisualChild<T>(child);
+            if (deeper != null) return deeper;
+        }
+        return null;
+    }
+
     // ─── Cards ────────────────────────────────────────────────────────────────
 
     private Border MakeChannelCard(M3UEntry entry, string hexColor)
