@@ -308,8 +308,10 @@ public partial class EstudioView
 
     private void BtnEncoderConnect_Click(object sender, RoutedEventArgs e)
     {
-        if (Application.Current?.MainWindow?.DataContext is MainViewModel vm)
-            vm.ToggleOnAirCommand.Execute(null);
+        // MainViewModel.ToggleOnAirCommand, tomado por nombre: MainViewModel entra a la compilación con el arranque.
+        var vm = Application.Current?.MainWindow?.DataContext;
+        if (vm?.GetType().GetProperty("ToggleOnAirCommand")?.GetValue(vm) is ICommand toggleOnAir)
+            toggleOnAir.Execute(null);
     }
 
     private void TxtEncoderConfigurar_Click(object sender, MouseButtonEventArgs e)
@@ -338,6 +340,8 @@ public partial class EstudioView
 
     private void LoadRelayFields()
     {
+        // Sin esta guarda, cada IsChecked de abajo dispara SaveRelayFields con los días aún sin cargar.
+        _loadingRelayUI = true;
         var r = RadioRelayService.Instance;
         TxtRelayName.Text           = r.Name;
         TxtRelayUrl.Text            = r.Url;
@@ -348,10 +352,12 @@ public partial class EstudioView
         TxtRelayEndTime.Text        = r.Schedule.End.ToString(@"hh\:mm");
         for (int i = 0; i < 7; i++)
             _relayDayButtons[i].IsChecked = r.Schedule.Days.Length > i && r.Schedule.Days[i];
+        _loadingRelayUI = false;
     }
 
     private void SaveRelayFields()
     {
+        if (_loadingRelayUI) return;
         var r      = RadioRelayService.Instance;
         r.Name           = TxtRelayName.Text.Trim();
         r.Url            = TxtRelayUrl.Text.Trim();
@@ -508,7 +514,7 @@ public partial class EstudioView
             string label = string.IsNullOrEmpty(drive.VolumeLabel)
                 ? drive.Name.TrimEnd('\\')
                 : $"{drive.VolumeLabel} ({drive.Name.TrimEnd('\\')})";
-            PanelBrowserItems.Children.Add(BuildBrowserRow(label, drive.Name, isDir: true, isDrive: true));
+            PanelBrowserItems.Children.Add(BuildBrowserRow(label, drive.Name, isFolder: true, isDrive: true));
         }
     }
 
