@@ -604,8 +604,9 @@ public partial class MediaLibraryView : UserControl
         // Botón reproducir
         var playBtn = MakeIconBtn("▶", "Reproducir en Video Player", () =>
         {
-            AppState.RequestDeckLoad("TV", entry.Url);
+            // Primero la navegación: VideoPlayerView escucha DeckLoadRequested desde que se crea.
             AppState.RequestNavigation("VideoPlayer");
+            Dispatcher.InvokeAsync(() => AppState.RequestDeckLoad("TV", entry.Url), DispatcherPriority.Loaded);
         });
         AddCell(grid, 4, playBtn);
 
@@ -627,8 +628,8 @@ public partial class MediaLibraryView : UserControl
         border.MouseLeftButtonDown += (_, e) =>
         {
             if (e.ClickCount != 2) return;
-            AppState.RequestDeckLoad("TV", entry.Url);
             AppState.RequestNavigation("VideoPlayer");
+            Dispatcher.InvokeAsync(() => AppState.RequestDeckLoad("TV", entry.Url), DispatcherPriority.Loaded);
         };
         return border;
     }
