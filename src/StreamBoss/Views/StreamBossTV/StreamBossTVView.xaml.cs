@@ -598,6 +598,18 @@ public partial class StreamBossTVView : UserControl
         return lb;
     }
 
+    private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if (child is T found) return found;
+            var deeper = FindVisualChild<T>(child);
+            if (deeper != null) return deeper;
+        }
+        return null;
+    }
+
     // ─── Cards ────────────────────────────────────────────────────────────────
 
     private Border MakeChannelCard(M3UEntry entry, string hexColor)
@@ -1402,10 +1414,10 @@ public partial class StreamBossTVView : UserControl
         TxtTVVol.Text = $"♪ {volume}";
     }
 
+    // Por AppState, que MainViewModel atiende (MainViewModel entra a la compilación con el arranque).
     private void Navigate(string id)
     {
-        if (Window.GetWindow(this)?.DataContext is ViewModels.MainViewModel vm)
-            vm.NavigateCommand.Execute(id);
+        AppState.RequestNavigation(id);
     }
 
     private void LoadChannels()
