@@ -92,6 +92,13 @@ namespace StreamBoss
             });
         }
 
+        private static T? FindAncestor<T>(DependencyObject? d) where T : DependencyObject
+        {
+            d = d == null ? null : VisualTreeHelper.GetParent(d);
+            while (d != null && d is not T) d = VisualTreeHelper.GetParent(d);
+            return d as T;
+        }
+
         // ==================== SEARCH ====================
         private void BtnSearch_Click(object sender, RoutedEventArgs e)
         {

@@ -37,14 +37,21 @@ public partial class MainViewModel : BaseViewModel
     {
         new NavItem { Id = "Dashboard", Label = "Dashboard", Icon = "\uE80F" },
         new NavItem { Id = "Estudio", Label = "Estudio", Icon = "\uE90A" },
+        new NavItem { Id = "Consola", Label = "Consola", Icon = "\uE9E9" },
+        new NavItem { Id = "CartWall", Label = "Cart Wall", Icon = "\uE80A" },
 
         new NavItem { IsSeparator = true, Id = "_sepEmision", Label = "EMISIÓN", Icon = "" },
         new NavItem { Id = "TvVideo", Label = "Canales TV", Icon = "\uE7F4" },
         new NavItem { Id = "VideoPlayer", Label = "Video Player", Icon = "\uE768" },
+        new NavItem { Id = "StreamBossTV", Label = "StreamBoss TV", Icon = "\uE714" },
         new NavItem { Id = "SocialMedia", Label = "Redes Sociales", Icon = "\uE72D" },
+        new NavItem { Id = "LiveChat", Label = "Chat en vivo", Icon = "\uE8F2" },
 
         new NavItem { IsSeparator = true, Id = "_sepContenido", Label = "CONTENIDO", Icon = "" },
         new NavItem { Id = "MediaLibrary", Label = "Biblioteca", Icon = "\uE8D6" },
+        new NavItem { Id = "Schedule", Label = "Programación", Icon = "\uE787" },
+        new NavItem { Id = "Commercials", Label = "Comerciales", Icon = "\uE8EC" },
+        new NavItem { Id = "Jingles", Label = "Jingles", Icon = "\uE7F5" },
 
         new NavItem { IsSeparator = true, Id = "_sepAudiencia", Label = "AUDIENCIA", Icon = "" },
         new NavItem { Id = "Statistics", Label = "Estadísticas", Icon = "\uE9D9" },
