@@ -159,6 +159,7 @@ public partial class MainViewModel : BaseViewModel
         }
         _currentNavId = id;
         CurrentView = view;
+        SelectedNav = System.Linq.Enumerable.FirstOrDefault(NavItems, n => n.Id == id);
         AppState.RaiseViewChanged();
     }
 
