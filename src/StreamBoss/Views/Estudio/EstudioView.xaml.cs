@@ -308,10 +308,8 @@ public partial class EstudioView
 
     private void BtnEncoderConnect_Click(object sender, RoutedEventArgs e)
     {
-        // MainViewModel.ToggleOnAirCommand, tomado por nombre: MainViewModel entra a la compilación con el arranque.
-        var vm = Application.Current?.MainWindow?.DataContext;
-        if (vm?.GetType().GetProperty("ToggleOnAirCommand")?.GetValue(vm) is ICommand toggleOnAir)
-            toggleOnAir.Execute(null);
+        if (Application.Current?.MainWindow?.DataContext is MainViewModel vm)
+            vm.ToggleOnAirCommand.Execute(null);
     }
 
     private void TxtEncoderConfigurar_Click(object sender, MouseButtonEventArgs e)

@@ -1414,10 +1414,10 @@ public partial class StreamBossTVView : UserControl
         TxtTVVol.Text = $"♪ {volume}";
     }
 
-    // Por AppState, que MainViewModel atiende (MainViewModel entra a la compilación con el arranque).
     private void Navigate(string id)
     {
-        AppState.RequestNavigation(id);
+        if (Window.GetWindow(this)?.DataContext is ViewModels.MainViewModel vm)
+            vm.NavigateCommand.Execute(id);
     }
 
     private void LoadChannels()
