@@ -92,6 +92,11 @@ public class CartWallAuxTests
             aux.Stop();                                                     // el botón ■
             await Task.Delay(300);
             Assert.Equal((1, false), (aux.CurrentIndex, aux.IsPlaying));
+
+            aux.Play();                                                     // vuelve a "dos"
+            aux.Clear();                                                    // vaciar la cola también detiene
+            await Task.Delay(300);
+            Assert.Equal(((int?)null, false), (aux.CurrentIndex, aux.IsPlaying));
         }
         finally { aux.Clear(); }
     }

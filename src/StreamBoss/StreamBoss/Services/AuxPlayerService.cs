@@ -109,7 +109,7 @@ namespace StreamBoss.Services
         /// <summary>Limpia toda la cola y detiene la reproducción.</summary>
         public void Clear()
         {
-            Player.Stop();
+            Stop();
             _queue.Clear();
             CurrentIndex = null;
             QueueChanged?.Invoke();
