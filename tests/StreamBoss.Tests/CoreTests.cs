@@ -192,7 +192,7 @@ public class IcecastClientTests
         Assert.Contains("mode=updinfo&song=Artista%20-%20Canci%C3%B3n", server.MetadataRequests[0]);
 
         client.Disconnect();
-        await WaitFor(() => server.SourceClosed);
+        await TestFiles.Until(() => server.SourceClosed, 3000);
         Assert.Equal("MP3DATA", Encoding.ASCII.GetString(server.Body));
     }
 
@@ -209,12 +209,6 @@ public class IcecastClientTests
         Assert.False(client.IsConnected);
         Assert.Equal(2, server.SourceRequests.Count);
         Assert.Equal("Error: HTTP/1.0 401 Authentication Required", status);
-    }
-
-    internal static async Task WaitFor(Func<bool> cond, int ms = 3000)
-    {
-        for (int t = 0; t < ms && !cond(); t += 20) await Task.Delay(20);
-        Assert.True(cond());
     }
 }
 

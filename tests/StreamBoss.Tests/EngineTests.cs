@@ -20,12 +20,6 @@ public class EngineTests
         Engine.CrossfaderPosition = 0.5f;
     }
 
-    private static async Task Until(Func<bool> cond, int ms = 5000)
-    {
-        for (int t = 0; t < ms && !cond(); t += 20) await Task.Delay(20);
-        Assert.True(cond());
-    }
-
     [Fact]
     public async Task DecksPlayThroughTheCrossfaderIntoTheMaster()
     {
@@ -47,14 +41,14 @@ public class EngineTests
             Assert.Equal("Tema A", Engine.MetaA.Title);
 
             Engine.DeckA.Play();
-            await Until(() => Engine.PeakA > 0.3f && Engine.MasterPeak > 0.1f);
+            await TestFiles.Until(() => Engine.PeakA > 0.3f && Engine.MasterPeak > 0.1f);
             Assert.Equal(0f, Engine.PeakB);
 
             Engine.DeckB.Play();
             Engine.CrossfaderPosition = 0f;              // todo A
-            await Until(() => Engine.PeakB < 0.01f && Engine.PeakA > 0.3f);
+            await TestFiles.Until(() => Engine.PeakB < 0.01f && Engine.PeakA > 0.3f);
             Engine.CrossfaderPosition = 1f;              // todo B
-            await Until(() => Engine.PeakA < 0.01f && Engine.PeakB > 0.3f);
+            await TestFiles.Until(() => Engine.PeakA < 0.01f && Engine.PeakB > 0.3f);
             Assert.True(Interlocked.Read(ref masterBytes) > 0);
         }
         finally
@@ -86,7 +80,7 @@ public class EngineTests
             Assert.True(await Engine.StartStreamingAsync(settings));
             Assert.True(Engine.IsStreaming);
             Assert.Contains("Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("source:clave")), server.SourceRequests[0]);
-            await Until(() => Mp3.FrameCount(server.Body) > 5);
+            await TestFiles.Until(() => Mp3.FrameCount(server.Body) > 5);
 
             Engine.LoadDeck("A", track);                 // pista nueva al aire → metadatos
             Assert.True(await server.MetadataArrived.WaitAsync(3000));
@@ -94,7 +88,7 @@ public class EngineTests
 
             Engine.StopStreaming();
             Assert.False(Engine.IsStreaming);
-            await Until(() => server.SourceClosed);
+            await TestFiles.Until(() => server.SourceClosed);
         }
         finally { Engine.StopStreaming(); Reset(); }
     }
@@ -145,7 +139,7 @@ public class EngineTests
             .Select(n => new PlaylistItem { FilePath = TestFiles.Sine(dir, n, 0.4) }).ToList();
         var order = new List<string>();
         var ended = new ManualResetEventSlim();
-        Action<string> onPlay = d => { lock (order) order.Add(d + ":" + Path.GetFileName(Engine.AutoDJ == null ? "" : (d == "A" ? Engine.DeckA : Engine.DeckB).FilePath)); };
+        Action<string> onPlay = d => { lock (order) order.Add(d + ":" + Path.GetFileName((d == "A" ? Engine.DeckA : Engine.DeckB).FilePath)); };
         Engine.AutoDJ.PlayDeckRequested += onPlay;
         Engine.AutoDJ.AutoDJEnded += ended.Set;
         try
@@ -185,7 +179,7 @@ public class EngineTests
             cart.AssignSlot(3, clip, "Aplauso");
             Assert.Equal(0.3, cart.Trigger(3).TotalSeconds, 2);
             Assert.True(cart.IsSlotPlaying(3));
-            await Until(() => !cart.IsSlotPlaying(3));
+            await TestFiles.Until(() => !cart.IsSlotPlaying(3));
             Assert.Equal(new[] { true, false }, playing);
             Assert.Equal(TimeSpan.Zero, cart.Trigger(4));    // ranura vacía
         }
@@ -208,14 +202,14 @@ public class EngineTests
         {
             Engine.PlayJingle(TestFiles.Sine(dir, "jingle.wav", 0.6), JingleMode.Duck, 0.2f);
             Assert.True(Engine.IsJinglePlaying);
-            await Until(() => Engine.DeckA.Volume < before * 0.3f);
-            await Until(() => !Engine.IsJinglePlaying);
-            await Until(() => Math.Abs(Engine.DeckA.Volume - before) < 0.02f);
+            await TestFiles.Until(() => Engine.DeckA.Volume < before * 0.3f);
+            await TestFiles.Until(() => !Engine.IsJinglePlaying);
+            await TestFiles.Until(() => Math.Abs(Engine.DeckA.Volume - before) < 0.02f);
             Assert.Equal(new[] { true, false }, states);
 
             Engine.PlayJingle(TestFiles.Sine(dir, "solo.wav", 0.4), JingleMode.Solo);   // solo: pausa los decks
             Assert.True(Engine.DeckA.IsPaused);
-            await Until(() => Engine.DeckA.IsPlaying);
+            await TestFiles.Until(() => Engine.DeckA.IsPlaying);
         }
         finally { Engine.JingleStateChanged -= onJingle; Engine.StopJingle(); Reset(); }
     }

@@ -22,12 +22,6 @@ public class RadioDJTests
         Engine.SetMasterEq(0, 0, 0);
     }
 
-    private static async Task Until(Func<bool> cond, int ms = 5000)
-    {
-        for (int t = 0; t < ms && !cond(); t += 20) await Task.Delay(20);
-        Assert.True(cond());
-    }
-
     // Pico maestro medido durante un rato. El medidor cae despacio (0.92 por bloque), así que los
     // cambios se esperan con Until. Los tonos van a 0.1 para quedar bajo el umbral del compresor
     // maestro, que si no compensa el corte.
@@ -43,14 +37,14 @@ public class RadioDJTests
     public async Task PadsSoundThroughTheMasterAndSampleSlotsReportTheirEnd()
     {
         Reset();
-        await Until(() => Engine.MasterPeak < 0.01f);
+        await TestFiles.Until(() => Engine.MasterPeak < 0.01f);
 
         // Pad de batería: buffer estéreo intercalado a 44.1 kHz, como el que sintetiza MakeDrum.
         var shot = new float[44100 / 2 * 2];
         for (int i = 0; i < shot.Length; i++) shot[i] = 0.5f * (float)Math.Sin(2 * Math.PI * 440 * (i / 2) / 44100.0);
         Engine.PlayOneShotStereo(shot);
-        await Until(() => Engine.MasterPeak > 0.2f);
-        await Until(() => Engine.MasterPeak < 0.01f);    // el one-shot sale de la mezcla al acabar
+        await TestFiles.Until(() => Engine.MasterPeak > 0.2f);
+        await TestFiles.Until(() => Engine.MasterPeak < 0.01f);    // el one-shot sale de la mezcla al acabar
 
         // Pad de sample: el archivo va a Sample0 y su fin avisa (el pad vuelve a su estado normal).
         var ended = new ManualResetEventSlim();
@@ -60,7 +54,7 @@ public class RadioDJTests
         {
             Engine.Sample0.Load(TestFiles.Sine(TestFiles.NewDir(), "sample.wav", 0.4, 330));
             Engine.Sample0.Play();
-            await Until(() => Engine.MasterPeak > 0.2f);
+            await TestFiles.Until(() => Engine.MasterPeak > 0.2f);
             Assert.True(ended.Wait(3000));
             Assert.False(Engine.Sample0.IsPlaying);
         }
@@ -71,7 +65,7 @@ public class RadioDJTests
     public async Task KnobsSetTheMasterEqAndVolume()
     {
         Reset();
-        await Until(() => Engine.MasterPeak < 0.01f);      // que no quede cola de otra prueba en el medidor
+        await TestFiles.Until(() => Engine.MasterPeak < 0.01f);      // que no quede cola de otra prueba en el medidor
         Engine.LoadDeck("A", TestFiles.Sine(TestFiles.NewDir(), "grave.wav", 20, 100, amp: 0.1f));
         Engine.DeckA.Play();
         Engine.ApplyDeckVolumes();                              // como TogglePlay
@@ -81,13 +75,13 @@ public class RadioDJTests
             Assert.True(flat > 0.1f, $"plano {flat}");
 
             Engine.SetMasterEq(0, 0, -12);                     // perilla LOW a -12 dB
-            await Until(() => Engine.MasterPeak < flat * 0.4f);
+            await TestFiles.Until(() => Engine.MasterPeak < flat * 0.4f);
 
             Engine.SetMasterEq(0, 0, 0);
-            await Until(() => Engine.MasterPeak > flat * 0.8f);
+            await TestFiles.Until(() => Engine.MasterPeak > flat * 0.8f);
 
             Engine.MasterVolume = 0f;                          // perilla MASTER a 0 %
-            await Until(() => Engine.MasterPeak < 0.01f);
+            await TestFiles.Until(() => Engine.MasterPeak < 0.01f);
         }
         finally { Reset(); }
     }
@@ -96,7 +90,7 @@ public class RadioDJTests
     public async Task AnEffectSwitchedOnChangesTheMasterAndOffRestoresIt()
     {
         Reset();
-        await Until(() => Engine.MasterPeak < 0.01f);      // que no quede cola de otra prueba en el medidor
+        await TestFiles.Until(() => Engine.MasterPeak < 0.01f);      // que no quede cola de otra prueba en el medidor
         Engine.LoadDeck("A", TestFiles.Sine(TestFiles.NewDir(), "agudo.wav", 20, 8000, amp: 0.1f));
         Engine.DeckA.Play();
         Engine.ApplyDeckVolumes();
@@ -106,10 +100,10 @@ public class RadioDJTests
             Assert.True(dry > 0.1f, $"seco {dry}");
 
             Engine.SetEffectEnabled("FILTER", true);           // FILTER: pasa-bajos de 600-3400 Hz
-            await Until(() => Engine.MasterPeak < dry * 0.3f);
+            await TestFiles.Until(() => Engine.MasterPeak < dry * 0.3f);
 
             Engine.SetEffectEnabled("FILTER", false);
-            await Until(() => Engine.MasterPeak > dry * 0.8f);
+            await TestFiles.Until(() => Engine.MasterPeak > dry * 0.8f);
         }
         finally { Engine.SetEffectEnabled("FILTER", false); Reset(); }
     }

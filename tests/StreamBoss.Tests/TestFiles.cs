@@ -47,4 +47,11 @@ internal static class TestFiles
             if ((interleaved[i - channels] < 0) != (interleaved[i] < 0)) crossings++;
         return crossings / 2.0 / (interleaved.Length / (double)channels / rate);
     }
+
+    /// <summary>Espera (sondeando cada 20 ms) a que se cumpla la condición; falla si no llega a tiempo.</summary>
+    public static async Task Until(Func<bool> cond, int ms = 5000)
+    {
+        for (int t = 0; t < ms && !cond(); t += 20) await Task.Delay(20);
+        Assert.True(cond());
+    }
 }

@@ -71,8 +71,6 @@ public sealed class AutoDJEngine
 
     public void ClearQueue() { lock (_lock) _queue.Clear(); }
 
-    public IReadOnlyList<PlaylistItem> Queue { get { lock (_lock) return _queue.ToList(); } }
-
     private AudioService Deck(string deck) => deck == "A" ? _deckA : _deckB;
     private static string Other(string deck) => deck == "A" ? "B" : "A";
 
