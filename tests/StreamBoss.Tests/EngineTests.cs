@@ -42,7 +42,7 @@ public class EngineTests
 
             Engine.DeckA.Play();
             await TestFiles.Until(() => Engine.PeakA > 0.3f && Engine.MasterPeak > 0.1f);
-            Assert.Equal(0f, Engine.PeakB);
+            Assert.True(Engine.PeakB < 0.01f);                 // B no suena (solo la cola del medidor)
 
             Engine.DeckB.Play();
             Engine.CrossfaderPosition = 0f;              // todo A
@@ -134,23 +134,62 @@ public class EngineTests
     public async Task AutoDjPlaysTheQueueAcrossBothDecks()
     {
         Reset();
+        Assert.False(Engine.AutoDJ.Resume());            // sin cola no hay nada que reanudar
         var dir = TestFiles.NewDir();
-        var tracks = new[] { "1.wav", "2.wav", "3.wav" }
-            .Select(n => new PlaylistItem { FilePath = TestFiles.Sine(dir, n, 0.4) }).ToList();
+        PlaylistItem Item(string name) => new() { FilePath = TestFiles.Sine(dir, name + ".wav", 0.4) };
         var order = new List<string>();
         var ended = new ManualResetEventSlim();
         Action<string> onPlay = d => { lock (order) order.Add(d + ":" + Path.GetFileName((d == "A" ? Engine.DeckA : Engine.DeckB).FilePath)); };
+        var titles = new List<string>();
+        Action<string, string, string, string> onLoaded = (_, title, _, _) => { lock (titles) titles.Add(title); };
         Engine.AutoDJ.PlayDeckRequested += onPlay;
         Engine.AutoDJ.AutoDJEnded += ended.Set;
+        Engine.DeckTrackLoaded += onLoaded;               // sin pantalla, el AutoDJ carga con LoadDeck
         try
         {
-            Engine.AutoDJ.Enable(tracks, "A", 0);
+            Engine.AutoDJ.Enable(new[] { Item("1"), Item("2") }, "A", 0);
+            Engine.AutoDJ.Append(new[] { Item("3") });
+            Engine.AutoDJ.PrependNext(new[] { Item("primera") });
+            Assert.Equal(3, Engine.AutoDJ.QueueCount);
             Assert.True(ended.Wait(8000));
-            Assert.Equal(new[] { "A:1.wav", "B:2.wav", "A:3.wav" }, order);
+            Assert.False(Engine.AutoDJ.IsEnabled);
+            Assert.Equal(new[] { "A:1.wav", "B:primera.wav", "A:2.wav", "B:3.wav" }, order);
+            Assert.Equal(new[] { "1", "primera", "2", "3" }, titles);
         }
         finally
         {
             Engine.AutoDJ.PlayDeckRequested -= onPlay;
+            Engine.AutoDJ.AutoDJEnded -= ended.Set;
+            Engine.DeckTrackLoaded -= onLoaded;
+            Reset();
+        }
+    }
+
+    [Fact]
+    public async Task AutoDjFadesToTheOtherDeckAtFullLevelAndLetsTheLastTrackEnd()
+    {
+        Reset();
+        var dir = TestFiles.NewDir();
+        var tracks = new[] { TestFiles.Sine(dir, "a.wav", 2), TestFiles.Sine(dir, "b.wav", 2.5) }
+            .Select(p => new PlaylistItem { FilePath = p }).ToList();
+        var ended = new ManualResetEventSlim();
+        Engine.AutoDJ.AutoDJEnded += ended.Set;
+        try
+        {
+            Engine.CrossfaderPosition = 0f;                  // el DJ dejó el crossfader del lado de A
+            Engine.AutoDJ.Enable(tracks, "A", 1);
+            await TestFiles.Until(() => Engine.DeckA.IsPlaying && Engine.DeckB.IsPlaying);   // fundido
+            await TestFiles.Until(() => !Engine.DeckA.IsPlaying && Engine.DeckB.Volume == 1f);
+            await TestFiles.Until(() => Engine.PeakB > 0.45f && Engine.MasterPeak > 0.3f);
+            Assert.Equal(1f, Engine.CrossfaderPosition);
+
+            Assert.True(ended.Wait(4000));                    // la última suena hasta su final, sin fundido
+            Assert.Equal(Engine.DeckB.Duration.TotalSeconds, Engine.DeckB.Position.TotalSeconds, 1);
+            await Task.Delay(300);                            // un tick más del AutoDJ: nada que fundir
+            Assert.Equal(1f, Engine.CrossfaderPosition);
+        }
+        finally
+        {
             Engine.AutoDJ.AutoDJEnded -= ended.Set;
             Reset();
         }

@@ -6,10 +6,13 @@ namespace StreamBoss.Services;
 /// <summary>
 /// DJ automático sobre los dos decks: toma la siguiente pista de la cola, la pide cargar en el deck
 /// libre y la arranca cuando a la del deck activo le quedan <see cref="CrossfadeSeconds"/> (o cuando
-/// termina / se detiene), bajando la saliente durante el fundido. Al agotarse la cola se apaga.
+/// termina / se detiene), llevando el crossfader del motor hacia el deck entrante durante el fundido
+/// (los niveles salen de <see cref="RadioEngineService.ApplyDeckVolumes"/>, con su ducking). La última
+/// pista de la cola suena hasta su final; entonces se apaga.
 /// </summary>
 public sealed class AutoDJEngine
 {
+    private readonly RadioEngineService _engine;
     private readonly AudioService _deckA;
     private readonly AudioService _deckB;
     private readonly List<PlaylistItem> _queue = new();
@@ -18,13 +21,13 @@ public sealed class AutoDJEngine
     private string _activeDeck = "A";
     private bool _transitioning;
     private AudioService? _fadingDeck;
-    private float _fadingVolume;
-    private float _fadeStartVolume;
+    private float _fadeTarget; // posición del crossfader del deck entrante: 0 = A, 1 = B
 
-    public AutoDJEngine(AudioService deckA, AudioService deckB)
+    public AutoDJEngine(RadioEngineService engine)
     {
-        _deckA = deckA;
-        _deckB = deckB;
+        _engine = engine;
+        _deckA = engine.DeckA;
+        _deckB = engine.DeckB;
         _deckA.PlaybackStopped += () => OnDeckStopped("A");
         _deckB.PlaybackStopped += () => OnDeckStopped("B");
         _monitor = new Timer(_ => Tick(), null, 250, 250);
@@ -85,18 +88,23 @@ public sealed class AutoDJEngine
     {
         if (_fadingDeck is { } fading)
         {
-            _fadingVolume -= 0.25f / Math.Max(1, CrossfadeSeconds);
-            if (_fadingVolume <= 0f || !fading.IsPlaying) { fading.Stop(); fading.Volume = _fadeStartVolume; _fadingDeck = null; }
-            else fading.Volume = _fadingVolume;
+            float step = 0.25f / Math.Max(1, CrossfadeSeconds);
+            float pos = Math.Clamp(_fadeTarget, _engine.CrossfaderPosition - step, _engine.CrossfaderPosition + step);
+            if (pos == _fadeTarget || !fading.IsPlaying) { _fadingDeck = null; fading.Stop(); pos = _fadeTarget; }
+            _engine.CrossfaderPosition = pos;
         }
         if (!IsEnabled || CrossfadeSeconds <= 0 || _transitioning) return;
         var active = Deck(_activeDeck);
         if (!active.IsPlaying || active.Duration == TimeSpan.Zero) return;
         if ((active.Duration - active.Position).TotalSeconds > CrossfadeSeconds) return;
 
-        // Fundido: la siguiente arranca en el otro deck y la saliente baja hasta callar.
+        if (QueueCount == 0) return; // la última suena hasta su final
+
+        // Fundido: el crossfader parte del lado de la saliente, la siguiente arranca en el otro deck y
+        // el crossfader va hacia ella hasta que la saliente calla.
+        _fadeTarget = _activeDeck == "A" ? 1f : 0f;
+        _engine.CrossfaderPosition = 1f - _fadeTarget;
         _fadingDeck = active;
-        _fadingVolume = _fadeStartVolume = active.Volume;
         PlayNext(Other(_activeDeck));
     }
 
@@ -121,9 +129,12 @@ public sealed class AutoDJEngine
         try
         {
             var svc = Deck(deck);
-            LoadTrackRequested?.Invoke(deck, next.FilePath);
-            if (svc.FilePath != next.FilePath) svc.Load(next.FilePath);
+            // Una pantalla que escucha carga con LoadDeck en su hilo; si no hay ninguna, la carga el AutoDJ.
+            if (LoadTrackRequested is { } load) load(deck, next.FilePath);
+            else _engine.LoadDeck(deck, next.FilePath);
+            if (svc.FilePath != next.FilePath) return; // LoadDeck ya registró el fallo
             svc.Play();
+            _engine.ApplyDeckVolumes();
             _activeDeck = deck;
             PlayDeckRequested?.Invoke(deck);
         }

@@ -30,9 +30,6 @@ public sealed class LocalRecordingService : IDisposable
     private LameMP3FileWriter? _writer;
     private FileStream? _fileStream;
 
-    // Después de los estáticos que usa el constructor (Load): se inicializan en orden.
-    public static readonly LocalRecordingService Instance = new();
-
     private LocalRecordingService()
     {
         Load();
@@ -44,6 +41,9 @@ public sealed class LocalRecordingService : IDisposable
 
     private static readonly string SavePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "StreamBoss", "recording_settings.json");
+
+    // Después de los estáticos que usa el constructor (Load): se inicializan en orden.
+    public static readonly LocalRecordingService Instance = new();
 
     private bool _lastOnAir;
 

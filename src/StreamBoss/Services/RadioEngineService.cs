@@ -255,7 +255,7 @@ public sealed class RadioEngineService : IDisposable
         _monitorOut.Init(_tee);
         _monitorOut.Play();
 
-        AutoDJ = new AutoDJEngine(DeckA, DeckB);
+        AutoDJ = new AutoDJEngine(this);
         MicrophoneService.Instance.PeakAvailable += OnMicPeakForDucking;
         AppState.DeckLoadRequested += (deck, path) =>
         {

@@ -56,6 +56,7 @@ public partial class App : Application
 
         _ = RadioEngineService.Instance;
         _ = AuxPlayerService.Instance;
+        _ = CommercialsSchedulerService.Instance; // su DispatcherTimer, en el hilo de la UI
 
         // ── Command line arg: open file ─────────────
         if (e.Args.Length > 0 && !string.IsNullOrWhiteSpace(e.Args[0]))

@@ -34,7 +34,7 @@ namespace StreamBoss.Views.RadioDJ
 
         // Quick-access tabs in the left panel: "" | "JINGLES" | "COMERCIALES" | "SONIDOS"
         private string _activeTab = "";
-        private string _lastActiveDeck = "A";
+        private string _lastActiveDeck { get => AppState.ActiveDeck; set => AppState.ActiveDeck = value; }
 
         // Quick-access jingles / comerciales lists — row = name + single play button
         private readonly Dictionary<string, Button> _jinglePlayButtons = new(StringComparer.OrdinalIgnoreCase);
