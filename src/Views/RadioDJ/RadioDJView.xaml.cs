@@ -76,6 +76,7 @@ namespace StreamBoss.Views.RadioDJ
         private readonly TimeSpan?[] _cueA = new TimeSpan?[8];
         private readonly TimeSpan?[] _cueB = new TimeSpan?[8];
         private KeyEventHandler? _hotCueKeyHandler;
+        private Window? _hotCueWindow; // la ventana que recibió el manejador (al descargar, GetWindow ya es null)
 
         // Waveform peaks
         private float[]? _peaksA, _peaksB;
@@ -155,7 +156,8 @@ namespace StreamBoss.Views.RadioDJ
             _hotCueKeyHandler = OnHotCueKey;
             Loaded += (_, _) =>
             {
-                Window.GetWindow(this)?.AddHandler(UIElement.PreviewKeyDownEvent, _hotCueKeyHandler, true);
+                _hotCueWindow = Window.GetWindow(this);
+                _hotCueWindow?.AddHandler(UIElement.PreviewKeyDownEvent, _hotCueKeyHandler, true);
             };
 
             Unloaded += (_, _) =>
@@ -181,7 +183,7 @@ namespace StreamBoss.Views.RadioDJ
                 PlaybackHistoryService.Instance.EntryAdded -= OnHistoryEntryAdded;
                 RadioEngineService.Instance.CrossfaderPositionChanged -= OnCrossfaderPositionChanged;
                 JinglesCommercialsService.Instance.Changed -= OnJinglesChanged;
-                Window.GetWindow(this)?.RemoveHandler(UIElement.PreviewKeyDownEvent, _hotCueKeyHandler);
+                _hotCueWindow?.RemoveHandler(UIElement.PreviewKeyDownEvent, _hotCueKeyHandler);
 
                 _scratchOut?.Stop();
                 _scratchOut?.Dispose();

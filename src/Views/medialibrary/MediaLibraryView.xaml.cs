@@ -351,8 +351,8 @@ public partial class MediaLibraryView : UserControl
 
             btn.Click += (_, _) =>
             {
-                _activePlaylistId = id;
                 CategoryList.SelectedIndex = -1;
+                _activePlaylistId = id;
                 FilterAndRender();
                 RefreshPlaylistSidebar();
             };
@@ -723,8 +723,8 @@ public partial class MediaLibraryView : UserControl
         openBtn.SetResourceReference(StyleProperty, "BtnPrimary");
         openBtn.Click += (_, _) =>
         {
-            _activePlaylistId = pl.Id;
             CategoryList.SelectedIndex = -1;
+            _activePlaylistId = pl.Id;
             FilterAndRender();
             RefreshPlaylistSidebar();
         };
@@ -739,8 +739,8 @@ public partial class MediaLibraryView : UserControl
         border.Child = g;
         border.MouseLeftButtonDown += (_, _) =>
         {
-            _activePlaylistId = pl.Id;
             CategoryList.SelectedIndex = -1;
+            _activePlaylistId = pl.Id;
             FilterAndRender();
             RefreshPlaylistSidebar();
         };

@@ -495,7 +495,6 @@ public partial class SettingsView : UserControl
             // sin servidor escuchando falle rápido en la UI.
             success = await svc.ConnectAsync(host, port, mount, pwd, user, "audio/mpeg", serverType,
                 maxAttempts: 1, retryDelayMs: 2500);
-            svc.Disconnect();
         }
         catch (Exception ex)
         {
@@ -504,7 +503,9 @@ public partial class SettingsView : UserControl
         }
         finally
         {
+            var reason = lastStatus; // Dispose (Disconnect) avisa "Desconectado": se guarda la razón del servidor
             svc.Dispose();
+            lastStatus = reason;
         }
 
         if (success)

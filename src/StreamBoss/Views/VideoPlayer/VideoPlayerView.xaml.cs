@@ -81,6 +81,8 @@ public partial class VideoPlayerView : UserControl
                 _currentIdx = _playlist.Count - 1;
                 RenderPlaylist();
             }
+            else if (_currentIdx < 0 || _currentIdx >= _playlist.Count || _playlist[_currentIdx].Path != pathOrUrl)
+                _currentIdx = _playlist.FindIndex(p => p.Path == pathOrUrl); // ya estaba en la lista: ese es el actual
 
             // 1) Notificar FFmpeg de redes sociales al vuelo (sustituye la entrada de la cola)
             // 2) Si el contenido no es un archivo de video on-demand
