@@ -177,11 +177,12 @@ public sealed class CommercialsSchedulerService
 
             NowPlaying = null;
 
-            if (_playQueue.Count > 0)
+            var started = false;
+            while (!started && _playQueue.Count > 0)
             {
-                PlaySpot(_playQueue.Dequeue());
+                started = PlaySpot(_playQueue.Dequeue());
             }
-            else
+            if (!started)
             {
                 // Remove TV ticker alert
                 if (_tvCommercialActive)
@@ -266,8 +267,7 @@ public sealed class CommercialsSchedulerService
 
     private void PlayQueueNext()
     {
-        if (_playQueue.Count == 0) return;
-        PlaySpot(_playQueue.Dequeue());
+        while (_playQueue.Count > 0 && !PlaySpot(_playQueue.Dequeue())) { }
     }
 
     private void Save()
