@@ -148,9 +148,9 @@ public class EngineTests
         try
         {
             Engine.AutoDJ.Enable(new[] { Item("1"), Item("2") }, "A", 0);
-            Engine.AutoDJ.Append(new[] { Item("3") });
+            Engine.AutoDJ.Append(new[] { new PlaylistItem { FilePath = Path.Combine(dir, "borrada.wav") }, Item("3") });   // una que no carga se salta
             Engine.AutoDJ.PrependNext(new[] { Item("primera") });
-            Assert.Equal(3, Engine.AutoDJ.QueueCount);
+            Assert.Equal(4, Engine.AutoDJ.QueueCount);
             Assert.True(ended.Wait(8000));
             Assert.False(Engine.AutoDJ.IsEnabled);
             Assert.Equal(new[] { "A:1.wav", "B:primera.wav", "A:2.wav", "B:3.wav" }, order);

@@ -132,7 +132,7 @@ public sealed class AutoDJEngine
             // Una pantalla que escucha carga con LoadDeck en su hilo; si no hay ninguna, la carga el AutoDJ.
             if (LoadTrackRequested is { } load) load(deck, next.FilePath);
             else _engine.LoadDeck(deck, next.FilePath);
-            if (svc.FilePath != next.FilePath) return; // LoadDeck ya registró el fallo
+            if (svc.FilePath != next.FilePath) { if (!Deck(_activeDeck).IsPlaying) PlayNext(deck); return; } // LoadDeck ya registró el fallo
             svc.Play();
             _engine.ApplyDeckVolumes();
             _activeDeck = deck;
