@@ -63,7 +63,7 @@ public sealed class IptvService
     };
 
     private static readonly Regex ShowNameRx = new(
-        @"^(.+?)\s+S\d{1,2}E\d{1,2}",
+        @"^(.+?)\s+(?:S\d{1,2}E\d{1,2}|\d{1,2}[xX]\d{2,3}\b)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public List<M3UEntry> Channels { get; private set; } = new();
