@@ -206,7 +206,8 @@ public sealed class PlatformSyncService : IDisposable
                 // tumbe las peticiones. Su error se ignora en silencio: no toca LastError.
                 try
                 {
-                    var npJson = await _http.GetStringAsync(Url("/np"));
+                    using var npResp = await _http.SendAsync(Auth(HttpMethod.Get, Url("/np")));
+                    var npJson = await npResp.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
                     var env = JsonSerializer.Deserialize<NpEnvelope>(npJson);
                     var d = env?.Data;
                     if (d != null)
