@@ -299,6 +299,7 @@ public sealed class RadioEngineService : IDisposable
             {
                 double est = StreamBoss.Services.Audio.BpmEstimator.EstimateBpm(path);
                 if (est <= 0) return; // no se pudo estimar con confianza — se queda "—"
+                if (meta.FilePath != path) return; // el deck ya cargó otra pista mientras se estimaba
                 string estStr = est.ToString("0.0");
                 meta.Bpm = estStr;
                 BpmEstimated?.Invoke(deck, estStr);
@@ -792,7 +793,7 @@ public sealed class RadioEngineService : IDisposable
             try { await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(delay), ct); }
             catch (OperationCanceledException) { break; }
             attempt++;
-            if (ct.IsCancellationRequested) return;
+            if (ct.IsCancellationRequested || _streaming) return; // ya se reanudó la emisión por otra vía
             if (await StartStreamingAsync(settings))
             {
                 Log.Information("Icecast: reconexión automática exitosa tras {Attempt} intento(s)", attempt);
