@@ -330,8 +330,8 @@ public sealed class RtmpStreamService : IDisposable
 
         _ = Task.Run(async () =>
         {
-            await proc.WaitForExitAsync();
-            var exitCode = proc.ExitCode;
+            int exitCode = -1;
+            try { await proc.WaitForExitAsync(); exitCode = proc.ExitCode; } catch { }
             Log.Warning("RTMP [{P}] FFmpeg salió (código {C})", platform, exitCode);
             // ¿La caída fue una desconexión inesperada (no un Stop manual)?
             bool wasStopped = state.Cts.IsCancellationRequested;
