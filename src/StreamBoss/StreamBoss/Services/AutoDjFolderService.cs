@@ -126,7 +126,8 @@ namespace StreamBoss.Services
 
             foreach (var rule in FolderRules)
             {
-                var pool   = songs.Where(s => s.FilePath.StartsWith(rule.Path, StringComparison.OrdinalIgnoreCase));
+                var prefix = Path.EndsInDirectorySeparator(rule.Path) ? rule.Path : rule.Path + Path.DirectorySeparatorChar;
+                var pool   = songs.Where(s => s.FilePath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
                 var picked = PickSongsRotating($"folder:{rule.Path}", pool, rule.CountPerFolder, rule.Order);
                 result.AddRange(picked);
             }
