@@ -519,7 +519,9 @@ public partial class EstudioView
     private void BtnBrowserUp_Click(object sender, RoutedEventArgs e)
     {
         if (string.IsNullOrEmpty(_currentBrowserPath)) return;
-        var parent = System.IO.Directory.GetParent(_currentBrowserPath.TrimEnd('\\', '/'));
+        var parent = System.IO.Path.GetPathRoot(_currentBrowserPath) == _currentBrowserPath
+            ? null
+            : System.IO.Directory.GetParent(_currentBrowserPath.TrimEnd('\\', '/'));
         if (parent != null)
             NavigateBrowser(parent.FullName);
         else
