@@ -50,7 +50,7 @@ public partial class ListenersView : UserControl
         if (src.Count == 0) return;
 
         var avg = TimeSpan.FromSeconds(src.Average(c => c.Duration.TotalSeconds));
-        KpiSesion.Text = avg.TotalMinutes >= 1 ? $"{avg.Minutes}m {avg.Seconds:D2}s" : $"{avg.Seconds}s";
+        KpiSesion.Text = avg.TotalMinutes >= 1 ? $"{(int)avg.TotalMinutes}m {avg.Seconds:D2}s" : $"{avg.Seconds}s";
     }
 
     // ── Exportar CSV ──────────────────────────────────────────────────────
@@ -65,7 +65,7 @@ public partial class ListenersView : UserControl
 
         var sb = new System.Text.StringBuilder("Tipo,IP,Pais,Player,Bitrate,Duracion\r\n");
         foreach (var c in snapshot)
-            sb.AppendLine($"MP3,{c.Ip},{c.Country},{c.Player},{c.Bitrate},{c.Duration:hh\\:mm\\:ss}");
+            sb.AppendLine($"MP3,{CsvField(c.Ip)},{CsvField(c.Country)},{CsvField(c.Player)},{CsvField(c.Bitrate)},{c.Duration:hh\\:mm\\:ss}");
         for (int i = 1; i <= AppState.TvViewers; i++)
             sb.AppendLine($"TV,RTMP Viewer {i},—,RTMP,—,—");
 
@@ -163,7 +163,7 @@ public partial class ListenersView : UserControl
             KpiTV.Text     = tvL > 0    ? tvL.ToString("N0")    : "—";
             KpiPaises.Text = paises > 0 ? paises.ToString() : "—";
             KpiSesion.Text = src.Count > 0
-                ? TimeSpan.FromSeconds(src.Average(c => c.Duration.TotalSeconds)).ToString(@"mm\:ss")
+                ? FormatAverage(TimeSpan.FromSeconds(src.Average(c => c.Duration.TotalSeconds)))
                 : "—";
             TxtConnectedBadge2.Text = $"{total} en línea";
             TxtListenersUpdateTime.Text = $"Actualizado {DateTime.Now:HH:mm:ss}";
@@ -196,4 +196,9 @@ public partial class ListenersView : UserControl
         d.TotalSeconds < 3600
             ? $"{d.Minutes:D2}:{d.Seconds:D2}"
             : $"{(int)d.TotalHours}h {d.Minutes:D2}m";
+
+    private static string FormatAverage(TimeSpan d) =>
+        $"{(int)d.TotalMinutes:D2}:{d.Seconds:D2}";
+
+    private static string CsvField(string? v) => "\"" + (v ?? "").Replace("\"", "\"\"") + "\"";
 }
