@@ -41,6 +41,7 @@ public partial class ScheduleView : UserControl
     private DateTime _currentDay;
     private readonly DispatcherTimer _timeLineTimer = new() { Interval = TimeSpan.FromSeconds(30) };
     private bool _followingToday = true;
+    private bool _loadFailed;
 
     public ScheduleView()
     {
@@ -120,6 +121,11 @@ public partial class ScheduleView : UserControl
 
     private void SaveToDisk()
     {
+        if (_loadFailed)
+        {
+            Serilog.Log.Warning("ScheduleView: no se guarda {Path} porque no se pudo cargar", DataPath);
+            return;
+        }
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(DataPath)!);
@@ -141,6 +147,7 @@ public partial class ScheduleView : UserControl
         }
         catch (Exception ex)
         {
+            _loadFailed = true;
             Serilog.Log.Warning(ex, "ScheduleView: fallo cargando {Path}", DataPath);
         }
     }
@@ -494,7 +501,6 @@ public partial class ScheduleView : UserControl
 
     private void CheckAndApplySchedule()
     {
-        if (_currentDay != DateTime.Today) return;
         DateTime now = DateTime.Now;
         TimeSpan t = now.TimeOfDay;
         DayOfWeek today = now.DayOfWeek;
