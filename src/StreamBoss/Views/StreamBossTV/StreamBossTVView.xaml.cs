@@ -1091,8 +1091,15 @@ public partial class StreamBossTVView : UserControl
         win.MouseDoubleClick += (_, _) => win.Close();
         win.ContentRendered += (_, _) =>
         {
-            using var media = new Media(fsVlc, new Uri(url, UriKind.Absolute));
-            fsPlayer.Play(media);
+            try
+            {
+                using var media = new Media(fsVlc, new Uri(url, UriKind.Absolute));
+                fsPlayer.Play(media);
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "StreamBossTVView: no se pudo reproducir el stream en pantalla completa");
+            }
         };
         win.Closed += (_, _) =>
         {
