@@ -86,7 +86,9 @@ public sealed class M3UService
                 entries.Add(new M3UEntry
                 {
                     Title    = !string.IsNullOrWhiteSpace(currentTitle) ? currentTitle : Path.GetFileNameWithoutExtension(line),
-                    Url      = line,
+                    Url      = line.Contains("://") || Path.IsPathRooted(line)
+                        ? line
+                        : Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path) ?? string.Empty, line)),
                     Group    = currentGroup ?? "",
                     Type     = GuessType(currentGroup ?? ""),
                     LogoUrl  = currentLogo ?? ""

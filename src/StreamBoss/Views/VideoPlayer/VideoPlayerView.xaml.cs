@@ -157,7 +157,10 @@ public partial class VideoPlayerView : UserControl
                 else if (!line.StartsWith('#') && !string.IsNullOrWhiteSpace(line))
                 {
                     var title = pendingTitle ?? Path.GetFileNameWithoutExtension(line);
-                    _playlist.Add(new(title, line));
+                    var entryPath = line.Contains("://") || Path.IsPathRooted(line)
+                        ? line
+                        : Path.GetFullPath(Path.Combine(Path.GetDirectoryName(filePath) ?? string.Empty, line));
+                    _playlist.Add(new(title, entryPath));
                     pendingTitle = null;
                     count++;
                 }
@@ -309,9 +312,14 @@ public partial class VideoPlayerView : UserControl
 
             Dispatcher.InvokeAsync(() =>
             {
-                MediaPlayer.Source = src;
+                if (MediaPlayer.Source == src)
+                    MediaPlayer.Position = resumePos;
+                else
+                {
+                    MediaPlayer.MediaOpened += OnFsReloaded;
+                    MediaPlayer.Source = src;
+                }
                 MediaPlayer.Play();
-                MediaPlayer.MediaOpened += OnFsReloaded;
                 _isPlaying = true;
                 _posTimer.Start();
                 UpdatePlayBtn();
