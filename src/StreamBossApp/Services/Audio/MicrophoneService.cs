@@ -459,12 +459,12 @@ public sealed class MicrophoneService : IDisposable
 
         /// <summary>
         /// Soft clipper: comprime suavemente dentro de [-1, 1] con la curva
-        /// <c>x − x·|x|·0.333</c> (en x=1 da 0.667) y recorta a ±1 fuera de ese rango.
+        /// <c>x − x·|x|·0.333</c> (en x=1 da 0.667) y satura a ±0.667 fuera de ese rango.
         /// </summary>
         private static float SoftClip(float x)
         {
-            if (x > 1f)  return  1f;
-            if (x < -1f) return -1f;
+            if (x > 1f)  x =  1f;
+            if (x < -1f) x = -1f;
             return x - x * Math.Abs(x) * 0.333f;
         }
     }
