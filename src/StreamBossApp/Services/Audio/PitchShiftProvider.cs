@@ -24,6 +24,7 @@ public sealed class PitchShiftProvider : ISampleProvider
     private readonly Queue<float> _outQueue = new();
     private volatile float _rate = 1.0f;
     private volatile bool _keyLock;
+    private readonly object _stLock = new();
 
     // Stereo = 2 channels
     private const int Channels = 2;
@@ -66,15 +67,18 @@ public sealed class PitchShiftProvider : ISampleProvider
 
     private void ApplyRate()
     {
-        if (_keyLock)
+        lock (_stLock)
         {
-            _st.Rate = 1.0;   // sin cambio de velocidad — pitch real original
-            _st.Tempo = _rate; // tempo afecta solo duración (time-stretch)
-        }
-        else
-        {
-            _st.Tempo = 1.0;
-            _st.Rate = _rate; // rate afecta pitch+duración (tape-style)
+            if (_keyLock)
+            {
+                _st.Rate = 1.0;   // sin cambio de velocidad — pitch real original
+                _st.Tempo = _rate; // tempo afecta solo duración (time-stretch)
+            }
+            else
+            {
+                _st.Tempo = 1.0;
+                _st.Rate = _rate; // rate afecta pitch+duración (tape-style)
+            }
         }
     }
 
@@ -92,24 +96,27 @@ public sealed class PitchShiftProvider : ISampleProvider
         {
             int inRead = _source.Read(_scratchIn, 0, _scratchIn.Length);
             int inFrames = inRead / Channels;
-            if (inFrames == 0)
+            lock (_stLock)
             {
-                // EOF en el source — flush del SoundTouch para recibir lo restante
-                _st.Flush();
-            }
-            else
-            {
-                _st.PutSamples(_scratchIn, inFrames);
-            }
+                if (inFrames == 0)
+                {
+                    // EOF en el source — flush del SoundTouch para recibir lo restante
+                    _st.Flush();
+                }
+                else
+                {
+                    _st.PutSamples(_scratchIn, inFrames);
+                }
 
-            // Drenar lo que SoundTouch tenga listo
-            int outFrames;
-            do
-            {
-                outFrames = _st.ReceiveSamples(_scratchOut, FrameChunk);
-                for (int i = 0; i < outFrames * Channels; i++)
-                    _outQueue.Enqueue(_scratchOut[i]);
-            } while (outFrames > 0);
+                // Drenar lo que SoundTouch tenga listo
+                int outFrames;
+                do
+                {
+                    outFrames = _st.ReceiveSamples(_scratchOut, FrameChunk);
+                    for (int i = 0; i < outFrames * Channels; i++)
+                        _outQueue.Enqueue(_scratchOut[i]);
+                } while (outFrames > 0);
+            }
 
             if (inFrames == 0 && _outQueue.Count == 0)
                 break;
