@@ -362,6 +362,8 @@ public partial class RadioDJView : UserControl
 
     // ── Hot Cues ──────────────────────────────────────────────────────────
 
+    private TimeSpan _cuePosBeforeClick;
+
     private void CueBtn_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         if (sender is not Border btn || btn.Tag is not string tag) return;
@@ -382,13 +384,19 @@ public partial class RadioDJView : UserControl
         if (e.ClickCount >= 2)
         {
             // Doble clic: guardar posición actual como nuevo cue incondicionalmente
-            var newPos = audio.Position;
+            var newPos = _cuePosBeforeClick;
+            if (audio.Position != newPos)
+            {
+                audio.Seek(newPos);
+                UpdateDeckDisplay(parts[0]);
+            }
             cues[idx]  = newPos;
             SetCueBtnMarked(btn, newPos);
         }
         else
         {
             // Clic simple: saltar al cue (si existe) o guardar si no hay nada
+            _cuePosBeforeClick = audio.Position;
             if (cues[idx] is TimeSpan tgt)
             {
                 audio.Seek(tgt);
