@@ -251,7 +251,7 @@ namespace StreamBoss.Views.RadioDJ
 
         private void OnMuteChanged()
         {
-            RadioEngineService.Instance.MasterVolume = AppState.IsMuted ? 0f : 1f;
+            RadioEngineService.Instance.MasterVolume = AppState.IsMuted ? 0f : _masterVol / 100f;
         }
 
         private void OnDeckTrackLoaded(string deck, string title, string bpm, string key)
