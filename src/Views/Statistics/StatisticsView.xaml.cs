@@ -113,6 +113,12 @@ public partial class StatisticsView : UserControl
         CboRango.SelectedIndex = 0;
     }
 
+    private static string CsvField(object? value)
+    {
+        var s = value?.ToString() ?? string.Empty;
+        return "\"" + s.Replace("\"", "\"\"") + "\"";
+    }
+
     private void BtnExportarCSV_Click(object sender, RoutedEventArgs e)
     {
         var listeners = AppState.ConnectedListeners;
@@ -127,7 +133,7 @@ public partial class StatisticsView : UserControl
 
         var rows = new StringBuilder("IP,Pais,Bandera,Player,Bitrate,Duracion\r\n");
         foreach (var l in listeners)
-            rows.AppendLine($"{l.Ip},{l.Country},{l.Flag},{l.Player},{l.Bitrate},{l.Duration:hh\\:mm\\:ss}");
+            rows.AppendLine($"{CsvField(l.Ip)},{CsvField(l.Country)},{CsvField(l.Flag)},{CsvField(l.Player)},{CsvField(l.Bitrate)},{l.Duration:hh\\:mm\\:ss}");
 
         try
         {
