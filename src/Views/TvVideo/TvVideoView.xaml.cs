@@ -58,6 +58,7 @@ namespace StreamBoss.Views.TvVideo
         private readonly Dictionary<string, System.Windows.Controls.Image> _layerImageElements = new();
 
         private bool _clipPreviewActive = false;
+        private TimeSpan _clipResumePos;
 
         // Comerciales
         private readonly List<string> _commercialQueue = new();
@@ -990,6 +991,7 @@ namespace StreamBoss.Views.TvVideo
                     if (p is null) return;
                     await p.WaitForExitAsync();
                     bool wasIntentional = p == _lastIntentionalKill;
+                    bool endedNormally; try { endedNormally = p.ExitCode == 0; } catch { endedNormally = false; }
                     bool wasEverLive = started; // si nunca llegó a transmitir realmente (FFmpeg/URL inválido
                     // etc.), no reintentamos — reintentar una configuración que ni arrancó es inútil;
                     // reintentar tiene sentido cuando SÍ estaba en el aire y se cayó a mitad.
@@ -997,7 +999,7 @@ namespace StreamBoss.Views.TvVideo
                     {
                         if (!_isConnected) return;
                         SetRtmpStatus("❌  Transmisión interrumpida.", "#EF4444");
-                        if (!wasIntentional && wasEverLive) ScheduleTvReconnect();
+                        if (!wasIntentional && wasEverLive && !endedNormally) ScheduleTvReconnect();
                     });
                 });
             }
@@ -1010,6 +1012,7 @@ namespace StreamBoss.Views.TvVideo
 
         private void StopLibVlcStream()
         {
+            _tvReconnectCts?.Cancel();
             _audioMixer?.Dispose();
             _audioMixer = null;
             TvGraphicsService.Instance.ClosePushPipe();
@@ -1101,7 +1104,7 @@ namespace StreamBoss.Views.TvVideo
             string videoRef = "0:v";
             var filters = new List<string>();
 
-            for (int i = 0; i < layers.Count; i++)
+            for (int i = layers.Count - 1; i >= 0; i--)   // la primera de la lista queda encima, igual que en la vista previa
             {
                 var layer = layers[i];
                 int inputIdx = layerInputs[i];
@@ -1485,7 +1488,22 @@ namespace StreamBoss.Views.TvVideo
             _posTimer.Stop();
             if (_currentQueueIdx >= 0 && _currentQueueIdx < _queue.Count)
             {
-                PlayCurrent();
+                var item = _queue[_currentQueueIdx];
+                var resumePos = _clipResumePos;
+                void OnClipResumeOpened(object? s, RoutedEventArgs e)
+                {
+                    TvMediaPlayer.MediaOpened -= OnClipResumeOpened;
+                    TvMediaPlayer.Position = resumePos;
+                }
+                TvMediaPlayer.MediaOpened += OnClipResumeOpened;
+                TvMediaPlayer.Source = new Uri(item.Path, UriKind.Absolute);
+                TvMediaPlayer.Volume = TvSliderVol.Value / 100.0;
+                TvMediaPlayer.Play();
+                _tvPlaying = true;
+                _posTimer.Start();
+                TvIcoPlay.Text        = "⏸";
+                TxtNowVideoTitle.Text = item.Title;
+                TxtBarVideoTitle.Text = item.Title;
             }
             else
             {
@@ -1689,6 +1707,7 @@ namespace StreamBoss.Views.TvVideo
         private void PlayClipNow(string path)
         {
             if (!File.Exists(path)) { MessageBox.Show("Archivo no encontrado."); return; }
+            if (!_clipPreviewActive) _clipResumePos = TvMediaPlayer.Position;
             _clipPreviewActive = true;
             TvMediaPlayer.Source = new Uri(path, UriKind.Absolute);
             TvMediaPlayer.Volume = TvSliderVol.Value / 100.0;
