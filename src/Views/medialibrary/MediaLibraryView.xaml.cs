@@ -870,7 +870,8 @@ public partial class MediaLibraryView : UserControl
     {
         try
         {
-            _previewWo?.Stop(); _previewWo?.Dispose(); _previewReader?.Dispose();
+            _previewWo?.Stop(); _previewWo?.Dispose(); _previewWo = null;
+            _previewReader?.Dispose(); _previewReader = null;
             _previewReader = new AudioFileReader(path)
             {
                 Volume = (float)(SliderPreviewVol.Value / 100.0)
