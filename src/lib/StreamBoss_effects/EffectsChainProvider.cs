@@ -325,8 +325,9 @@ public sealed class EffectsChainProvider : ISampleProvider
 
         private void RecalcNorm()
         {
-            // Normalize: output for a full-scale input, compensated for bias offset
-            _norm = (float)Math.Tanh((1f + _bias) * _drive) - (float)Math.Tanh(_bias * _drive);
+            // Normalize: larger output magnitude for a full-scale input of either polarity, compensated for bias offset
+            _norm = Math.Max((float)Math.Tanh((1f + _bias) * _drive) - (float)Math.Tanh(_bias * _drive),
+                             (float)Math.Tanh((1f - _bias) * _drive) + (float)Math.Tanh(_bias * _drive));
         }
 
         public (float, float) Process(float l, float r)
