@@ -12,6 +12,7 @@ public sealed class IcecastOutputStream : Stream
     private readonly Channel<byte[]> _ch;
     private readonly Task _sendTask;
     private readonly CancellationTokenSource _cts = new();
+    private int _disposed;
 
     public event Action? ConnectionLost;
 
@@ -92,7 +93,7 @@ public sealed class IcecastOutputStream : Stream
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing)
+        if (disposing && Interlocked.Exchange(ref _disposed, 1) == 0)
         {
             _cts.Cancel();
             _ch.Writer.TryComplete();
