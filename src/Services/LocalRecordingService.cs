@@ -11,7 +11,7 @@ namespace StreamBoss.Services;
 /// maestro: voces, clips mezclados, jingles… con sus efectos y silencios, sin tocar los
 /// playouts) a un archivo MP3. El PCM llega desde el evento del maestro en formato float
 /// estéreo a 44.1 kHz.
-/// Panel SB Record Local. [Migración v4.40]
+/// Panel SB Record Local.
 /// </summary>
 public sealed class LocalRecordingService : IDisposable
 {

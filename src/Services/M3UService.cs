@@ -7,7 +7,7 @@ namespace StreamBoss.Services;
 /// <summary>
 /// Lee y administra listas M3U/M3U8 (playlists de streaming IPTV).
 /// Permite organizar listas por tópicos (Live, Series, Películas, etc.).
-/// Panel M3U. [Migración v4.31]
+/// Panel M3U.
 /// </summary>
 public sealed class M3UService
 {

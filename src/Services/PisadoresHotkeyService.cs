@@ -14,7 +14,7 @@ public sealed class PisadorSlot
 
 /// <summary>
 /// Pisadores Hotkeys — 10 slots (1..0) con un audio cada uno. En modo "uno a la vez" el
-/// audio se encola como anuncio con ducking; si no, se reproduce directamente como clip. [Migración v4.66]
+/// audio se encola como anuncio con ducking; si no, se reproduce directamente como clip.
 /// </summary>
 public sealed class PisadoresHotkeyService
 {

@@ -187,7 +187,7 @@ public sealed class RadioEngineService : IDisposable
     public AudioService DeckA { get; } = new();
     public AudioService DeckB { get; } = new();
 
-    // Metadatos por deck — independientes de la lógica de negocio (Fase 3 multi-deck).
+    // Metadatos por deck — independientes de la lógica de negocio.
     public DeckMeta MetaA { get; set; } = new();
     public DeckMeta MetaB { get; set; } = new();
 
@@ -234,7 +234,7 @@ public sealed class RadioEngineService : IDisposable
         _masterVolume = new VolumeSampleProvider(_mixer) { Volume = 1f };
         _masterEq = new ThreeBandEqProvider(_masterVolume);
         _effectsChain = new EffectsChainProvider(_masterEq);
-        // Dynamic Power (Fase E) — compresor maestro AUTÓNOMO, NO es un efecto one-shot de la lista
+        // Dynamic Power — compresor maestro AUTÓNOMO, NO es un efecto one-shot de la lista
         // Intro/Outro/Power/Flange: suena por su cuenta en cuanto el master cruza su umbral, como una
         // auténtica consola/emisora. Por eso NO va dentro de _effectsChain. Colocado ANTES del limitador
         // (para que un transitorio que aún exceda algo el umbral lo recoja el clipper) y DESPUÉS del EQ y
@@ -669,7 +669,7 @@ public sealed class RadioEngineService : IDisposable
     }
 
     /// <summary>
-    /// Empieza a codificar el master al vuelo hacia un archivo MP3 local (Fase 4 — grabador), SIN conectar
+    /// Empieza a codificar el master al vuelo hacia un archivo MP3 local (grabador), SIN conectar
     /// a ningún servidor Icecast. Reutiliza exactamente el mismo encodeLoop que el streaming real —
     /// la cola bounded 2 con DropOldest y el tap batch del tee protegen el hilo de audio de bloqueos.
     /// </summary>

@@ -376,7 +376,7 @@ public partial class SettingsView : UserControl
         s.YouTubeApiKey = TxtChatYtApiKey.Text.Trim();
         s.YouTubeLiveChatId = TxtChatYtLiveChatId.Text.Trim();
 
-        // ── Emisora (v1.1) ────────────────────────────────────────────────────
+        // ── Emisora ──────────────────────────────────────────────────────────
         s.PublicDirectoryListing = TogEmisoraPublica.IsChecked == true;
 
         // ── Biblioteca ────────────────────────────────────────────────────────
@@ -545,7 +545,7 @@ public partial class SettingsView : UserControl
 
     private void BtnCancelarServidor_Click(object sender, RoutedEventArgs e) => LoadSettings();
 
-    // ── Selector de imagen de emisora (v1.1) ──────────────────────────────────
+    // ── Selector de imagen de emisora ────────────────────────────────────────
 
     private void BtnCambiarImagen_Click(object sender, RoutedEventArgs e)
     {
