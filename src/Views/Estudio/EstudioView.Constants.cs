@@ -45,7 +45,7 @@ namespace StreamBoss.Views.Estudio
 
         // TextBlock para los labels de control: FontSize fijo 10, color
         // atenuado y recorte con elipsis.
-        internal static TextBlock vk(string text, TextAlignment align = TextAlignment.Left) =>
+        internal static TextBlock ControlLabel(string text, TextAlignment align = TextAlignment.Left) =>
             new TextBlock { Text = text, FontSize = 10, Foreground = GetBrush("BrTextMuted"),
                 VerticalAlignment = VerticalAlignment.Center, TextAlignment = align,
                 TextTrimming = TextTrimming.CharacterEllipsis };

@@ -50,10 +50,10 @@ namespace StreamBoss.Views.RadioDJ
             [".mp3", ".flac", ".wav", ".ogg", ".m4a", ".aac", ".wma", ".opus"];
 
         // Tiny styling helpers used by the dynamically built DJ widget controls.
-        private static void AddToColumn(int col, UIElement el, ref GridScope a)
+        private static void AddToColumn(int col, UIElement el, ref GridScope scope)
         {
             Grid.SetColumn(el, col);
-            a.g.Children.Add(el);
+            scope.grid.Children.Add(el);
         }
 
         // RBJ band-pass biquad coefficients.
@@ -151,7 +151,7 @@ namespace StreamBoss.Views.RadioDJ
         {
             public Grid grid;
             public RadioDJView view;
-            public BrowserRow r;
+            public BrowserRow browserRow;
             public Point dragStart;
             public Border row;
             public bool dragging;
@@ -162,21 +162,21 @@ namespace StreamBoss.Views.RadioDJ
                 grid.Children.Add(el);
             }
 
-            internal void Row_LoadOnDoubleClick(object a, MouseButtonEventArgs e)
+            internal void Row_LoadOnDoubleClick(object sender, MouseButtonEventArgs e)
             {
                 if (e.ClickCount == 2)
                 {
-                    AppState.RequestDeckLoad("A", r.FilePath);
+                    AppState.RequestDeckLoad("A", browserRow.FilePath);
                 }
             }
 
-            internal void Row_BeginDrag(object a, MouseButtonEventArgs e)
+            internal void Row_BeginDrag(object sender, MouseButtonEventArgs e)
             {
                 dragStart = e.GetPosition(row);
                 dragging = false;
             }
 
-            internal void Row_MouseMove(object a, MouseEventArgs e)
+            internal void Row_MouseMove(object sender, MouseEventArgs e)
             {
                 if (dragging || e.LeftButton != MouseButtonState.Pressed)
                 {
@@ -193,19 +193,19 @@ namespace StreamBoss.Views.RadioDJ
                 }
 
                 dragging = true;
-                DataObject data = new("StreamBossFilePath", r.FilePath);
+                DataObject data = new("StreamBossFilePath", browserRow.FilePath);
                 DragDrop.DoDragDrop(row, data, DragDropEffects.Copy);
             }
         }
 
         private sealed class FavoriteScope
         {
-            public string fp;
+            public string filePath;
             public BrowserRowScope rowScope;
 
-            internal void FavoriteButton_Click(object a, RoutedEventArgs b)
+            internal void FavoriteButton_Click(object sender, RoutedEventArgs e)
             {
-                rowScope.view._libraryDb.ToggleFavorite(fp);
+                rowScope.view._libraryDb.ToggleFavorite(filePath);
                 rowScope.view.RefreshBrowser();
             }
         }
@@ -213,7 +213,7 @@ namespace StreamBoss.Views.RadioDJ
         [StructLayout(LayoutKind.Auto)]
         private struct GridScope
         {
-            public Grid g;
+            public Grid grid;
         }
     }
 }

@@ -164,51 +164,51 @@ public partial class SocialMediaView : UserControl
 	private void RefreshMultistreamButton()
 	{
 		int activeCount = RtmpStreamService.Instance.ActiveCount;
-		int num = CountConfiguredPlatforms();
-		BtnMultistreamTodos.Content = ((activeCount == 0) ? "▶ Multistream" : ((num > 0 && activeCount >= num) ? "⏹ Detener todo" : "▶ Conectar el resto"));
+		int configured = CountConfiguredPlatforms();
+		BtnMultistreamTodos.Content = ((activeCount == 0) ? "▶ Multistream" : ((configured > 0 && activeCount >= configured) ? "⏹ Detener todo" : "▶ Conectar el resto"));
 		BtnMultistreamTodos.IsEnabled = true;
 	}
 
 	private int CountConfiguredPlatforms()
 	{
-		int num = 0;
+		int count = 0;
 		if (!string.IsNullOrWhiteSpace(PwdYt.Password) && !string.IsNullOrWhiteSpace(TxtYtUrl.Text.Trim()))
 		{
-			num++;
+			count++;
 		}
 		if (!string.IsNullOrWhiteSpace(PwdTwitch.Password) && !string.IsNullOrWhiteSpace(TxtTwitchUrl.Text.Trim()))
 		{
-			num++;
+			count++;
 		}
 		if (!string.IsNullOrWhiteSpace(PwdFb.Password) && !string.IsNullOrWhiteSpace(TxtFbUrl.Text.Trim()))
 		{
-			num++;
+			count++;
 		}
 		if (!string.IsNullOrWhiteSpace(PwdInstagram.Password) && !string.IsNullOrWhiteSpace(TxtInstagramUrl.Text.Trim()))
 		{
-			num++;
+			count++;
 		}
 		if (!string.IsNullOrWhiteSpace(TxtTiktokUrl.Text.Trim()))
 		{
-			num++;
+			count++;
 		}
 		if (!string.IsNullOrWhiteSpace(TxtCustomUrl.Text.Trim()))
 		{
-			num++;
+			count++;
 		}
-		return num;
+		return count;
 	}
 
 	private void SetCard(string key, Ellipse dot, TextBlock statusTb, Button btn)
 	{
-		bool flag = RtmpStreamService.Instance.IsStreaming(key);
+		bool live = RtmpStreamService.Instance.IsStreaming(key);
 		SolidColorBrush fill = new SolidColorBrush(Color.FromRgb(34, 197, 94));
 		SolidColorBrush foreground = new SolidColorBrush(Color.FromRgb(85, 85, 112));
-		dot.Fill = (flag ? ((Brush)fill) : ((Brush)foreground));
-		statusTb.Text = (flag ? "EN VIVO" : "No conectado");
-		statusTb.Foreground = (flag ? ((Brush)fill) : ((Brush)foreground));
-		btn.Content = (flag ? "⏹ Detener" : "▶ Conectar");
-		btn.SetResourceReference(FrameworkElement.StyleProperty, flag ? "BtnDanger" : "BtnSuccess");
+		dot.Fill = (live ? fill : foreground);
+		statusTb.Text = (live ? "EN VIVO" : "No conectado");
+		statusTb.Foreground = (live ? fill : foreground);
+		btn.Content = (live ? "⏹ Detener" : "▶ Conectar");
+		btn.SetResourceReference(FrameworkElement.StyleProperty, live ? "BtnDanger" : "BtnSuccess");
 		btn.IsEnabled = true;
 	}
 
@@ -221,10 +221,10 @@ public partial class SocialMediaView : UserControl
 			button.Content = "Conectando...";
 			button.IsEnabled = false;
 		}
-		var (flag, text) = await RtmpStreamService.Instance.StartAsync(key, rtmpBase, streamKey);
-		if (!flag)
+		var (ok, error) = await RtmpStreamService.Instance.StartAsync(key, rtmpBase, streamKey);
+		if (!ok)
 		{
-			MessageBox.Show(text ?? "Error desconocido.", "Error RTMP", MessageBoxButton.OK, MessageBoxImage.Hand);
+			MessageBox.Show(error ?? "Error desconocido.", "Error RTMP", MessageBoxButton.OK, MessageBoxImage.Hand);
 			if (button != null)
 			{
 				button.IsEnabled = true;
@@ -292,18 +292,18 @@ public partial class SocialMediaView : UserControl
 			}
 			else
 			{
-				string text2 = TxtFbUrl.Text.Trim();
+				string url = TxtFbUrl.Text.Trim();
 				if (string.IsNullOrWhiteSpace(PwdFb.Password))
 				{
 					MessageBox.Show("Ingresa el Stream Key de Facebook primero.", "Sin Key");
 				}
-				else if (string.IsNullOrWhiteSpace(text2))
+				else if (string.IsNullOrWhiteSpace(url))
 				{
 					MessageBox.Show("Ingresa la URL RTMP de Facebook.", "Sin URL");
 				}
 				else
 				{
-					await StartPlatform("fb", text2, PwdFb.Password);
+					await StartPlatform("fb", url, PwdFb.Password);
 				}
 			}
 		});
@@ -319,18 +319,18 @@ public partial class SocialMediaView : UserControl
 			}
 			else
 			{
-				string text2 = TxtYtUrl.Text.Trim();
+				string url = TxtYtUrl.Text.Trim();
 				if (string.IsNullOrWhiteSpace(PwdYt.Password))
 				{
 					MessageBox.Show("Ingresa el Stream Key de YouTube primero.", "Sin Key");
 				}
-				else if (string.IsNullOrWhiteSpace(text2))
+				else if (string.IsNullOrWhiteSpace(url))
 				{
 					MessageBox.Show("Ingresa la URL RTMP de YouTube.", "Sin URL");
 				}
 				else
 				{
-					await StartPlatform("yt", text2, PwdYt.Password);
+					await StartPlatform("yt", url, PwdYt.Password);
 				}
 			}
 		});
@@ -346,18 +346,18 @@ public partial class SocialMediaView : UserControl
 			}
 			else
 			{
-				string text2 = TxtTwitchUrl.Text.Trim();
+				string url = TxtTwitchUrl.Text.Trim();
 				if (string.IsNullOrWhiteSpace(PwdTwitch.Password))
 				{
 					MessageBox.Show("Ingresa el Stream Key de Twitch primero.", "Sin Key");
 				}
-				else if (string.IsNullOrWhiteSpace(text2))
+				else if (string.IsNullOrWhiteSpace(url))
 				{
 					MessageBox.Show("Ingresa la URL RTMP de Twitch.", "Sin URL");
 				}
 				else
 				{
-					await StartPlatform("twitch", text2, PwdTwitch.Password);
+					await StartPlatform("twitch", url, PwdTwitch.Password);
 				}
 			}
 		});
@@ -373,14 +373,14 @@ public partial class SocialMediaView : UserControl
 			}
 			else
 			{
-				string text = TxtTiktokUrl.Text.Trim();
-				if (string.IsNullOrWhiteSpace(text))
+				string url = TxtTiktokUrl.Text.Trim();
+				if (string.IsNullOrWhiteSpace(url))
 				{
 					MessageBox.Show("Ingresa la URL RTMP de TikTok.", "Sin URL");
 				}
 				else
 				{
-					await StartPlatform("tiktok", text, PwdTiktok.Password);
+					await StartPlatform("tiktok", url, PwdTiktok.Password);
 				}
 			}
 		});
@@ -396,18 +396,18 @@ public partial class SocialMediaView : UserControl
 			}
 			else
 			{
-				string text2 = TxtInstagramUrl.Text.Trim();
+				string url = TxtInstagramUrl.Text.Trim();
 				if (string.IsNullOrWhiteSpace(PwdInstagram.Password))
 				{
 					MessageBox.Show("Ingresa el Stream Key de Instagram primero.", "Sin Key");
 				}
-				else if (string.IsNullOrWhiteSpace(text2))
+				else if (string.IsNullOrWhiteSpace(url))
 				{
 					MessageBox.Show("Ingresa la URL RTMP de Instagram.", "Sin URL");
 				}
 				else
 				{
-					await StartPlatform("instagram", text2, PwdInstagram.Password);
+					await StartPlatform("instagram", url, PwdInstagram.Password);
 				}
 			}
 		});
@@ -423,14 +423,14 @@ public partial class SocialMediaView : UserControl
 			}
 			else
 			{
-				string text = TxtCustomUrl.Text.Trim();
-				if (string.IsNullOrWhiteSpace(text))
+				string url = TxtCustomUrl.Text.Trim();
+				if (string.IsNullOrWhiteSpace(url))
 				{
 					MessageBox.Show("Ingresa la URL RTMP personalizada.", "Sin URL");
 				}
 				else
 				{
-					await StartPlatform("custom", text, PwdCustom.Password);
+					await StartPlatform("custom", url, PwdCustom.Password);
 				}
 			}
 		});
@@ -439,8 +439,8 @@ public partial class SocialMediaView : UserControl
 	private async void BtnMultistreamTodos_Click(object sender, RoutedEventArgs e)
 	{
 		int activeCount = RtmpStreamService.Instance.ActiveCount;
-		int num = CountConfiguredPlatforms();
-		if (num > 0 && activeCount >= num)
+		int configured = CountConfiguredPlatforms();
+		if (configured > 0 && activeCount >= configured)
 		{
 			BtnMultistreamTodos.IsEnabled = false;
 			BtnMultistreamTodos.Content = "Deteniendo...";
@@ -539,19 +539,19 @@ public partial class SocialMediaView : UserControl
 			BtnMultistreamTodos.Content = "Iniciando...";
 			await Task.WhenAll(starts.Select(((string Name, string Key, Task<(bool Ok, string? Error)> Task) s) => s.Task));
 			RefreshAllCards();
-			List<string> list = (from s in starts
+			List<string> failures = (from s in starts
 				where !s.Task.Result.Ok
 				select "• " + s.Name + ": " + (s.Task.Result.Error ?? "Error desconocido")).ToList();
-			if (list.Count > 0)
+			if (failures.Count > 0)
 			{
-				MessageBox.Show("No se pudieron conectar todas las plataformas:\n\n" + string.Join("\n", list), "Multistream — errores parciales", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+				MessageBox.Show("No se pudieron conectar todas las plataformas:\n\n" + string.Join("\n", failures), "Multistream — errores parciales", MessageBoxButton.OK, MessageBoxImage.Exclamation);
 			}
 		}
 		finally
 		{
-			foreach (var item2 in starts)
+			foreach (var start in starts)
 			{
-				_busyKeys.Remove(item2.Key);
+				_busyKeys.Remove(start.Key);
 			}
 		}
 	}
