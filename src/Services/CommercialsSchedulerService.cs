@@ -177,12 +177,7 @@ public sealed class CommercialsSchedulerService
 
             NowPlaying = null;
 
-            var started = false;
-            while (!started && _playQueue.Count > 0)
-            {
-                started = PlaySpot(_playQueue.Dequeue());
-            }
-            if (!started)
+            if (!PlayQueueNext())
             {
                 // Remove TV ticker alert
                 if (_tvCommercialActive)
@@ -265,9 +260,12 @@ public sealed class CommercialsSchedulerService
         return pool;
     }
 
-    private void PlayQueueNext()
+    // Suena el siguiente spot de la cola que se pueda reproducir; false si no quedó ninguno.
+    private bool PlayQueueNext()
     {
-        while (_playQueue.Count > 0 && !PlaySpot(_playQueue.Dequeue())) { }
+        while (_playQueue.Count > 0)
+            if (PlaySpot(_playQueue.Dequeue())) return true;
+        return false;
     }
 
     private void Save()
