@@ -86,9 +86,7 @@ public sealed class M3UService
                 entries.Add(new M3UEntry
                 {
                     Title    = !string.IsNullOrWhiteSpace(currentTitle) ? currentTitle : Path.GetFileNameWithoutExtension(line),
-                    Url      = line.Contains("://") || Path.IsPathRooted(line)
-                        ? line
-                        : Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path) ?? string.Empty, line)),
+                    Url      = ResolveEntry(path, line),
                     Group    = currentGroup ?? "",
                     Type     = GuessType(currentGroup ?? ""),
                     LogoUrl  = currentLogo ?? ""
@@ -98,6 +96,12 @@ public sealed class M3UService
         }
         return entries;
     }
+
+    /// <summary>Una URL o ruta absoluta queda igual; una ruta relativa se resuelve desde la carpeta de la lista.</summary>
+    public static string ResolveEntry(string listPath, string line) =>
+        line.Contains("://") || Path.IsPathRooted(line)
+            ? line
+            : Path.GetFullPath(Path.Combine(Path.GetDirectoryName(listPath) ?? string.Empty, line));
 
     private static string? Attr(string line, string key)
     {

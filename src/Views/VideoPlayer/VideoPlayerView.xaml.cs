@@ -157,10 +157,7 @@ public partial class VideoPlayerView : UserControl
                 else if (!line.StartsWith('#') && !string.IsNullOrWhiteSpace(line))
                 {
                     var title = pendingTitle ?? Path.GetFileNameWithoutExtension(line);
-                    var entryPath = line.Contains("://") || Path.IsPathRooted(line)
-                        ? line
-                        : Path.GetFullPath(Path.Combine(Path.GetDirectoryName(filePath) ?? string.Empty, line));
-                    _playlist.Add(new(title, entryPath));
+                    _playlist.Add(new(title, M3UService.ResolveEntry(filePath, line)));
                     pendingTitle = null;
                     count++;
                 }
