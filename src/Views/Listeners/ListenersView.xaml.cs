@@ -6,6 +6,7 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Serilog;
 using StreamBoss.Services;
+using static StreamBoss.Views.Statistics.StatisticsView;
 
 namespace StreamBoss.Views.Listeners;
 
@@ -199,6 +200,4 @@ public partial class ListenersView : UserControl
 
     private static string FormatAverage(TimeSpan d) =>
         $"{(int)d.TotalMinutes:D2}:{d.Seconds:D2}";
-
-    private static string CsvField(string? v) => "\"" + (v ?? "").Replace("\"", "\"\"") + "\"";
 }

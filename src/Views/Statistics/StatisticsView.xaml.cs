@@ -113,7 +113,8 @@ public partial class StatisticsView : UserControl
         CboRango.SelectedIndex = 0;
     }
 
-    private static string CsvField(object? value)
+    // Campo CSV entre comillas (también lo usa la exportación de Oyentes).
+    internal static string CsvField(object? value)
     {
         var s = value?.ToString() ?? string.Empty;
         return "\"" + s.Replace("\"", "\"\"") + "\"";
