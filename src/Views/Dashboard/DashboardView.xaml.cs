@@ -67,9 +67,8 @@ namespace StreamBoss.Views.Dashboard
                 KpiViewers.Text = viewers > 0 ? viewers.ToString("N0") : "—";
                 KpiOyentesDelta.Text = "";
                 KpiPaises.Text = countries > 0 ? countries.ToString() : "—";
-                var avgSesion = TimeSpan.FromSeconds(connected.Count > 0 ? connected.Average(c => c.Duration.TotalSeconds) : 0);
                 KpiSesionPromedio.Text = connected.Count > 0
-                    ? $"{(int)avgSesion.TotalMinutes:D2}:{avgSesion.Seconds:D2}"
+                    ? Listeners.ListenersView.FormatAverage(TimeSpan.FromSeconds(connected.Average(c => c.Duration.TotalSeconds)))
                     : "—";
 
                 // ── On-air pill + master button ──────────────────

@@ -198,6 +198,7 @@ public partial class ListenersView : UserControl
             ? $"{d.Minutes:D2}:{d.Seconds:D2}"
             : $"{(int)d.TotalHours}h {d.Minutes:D2}m";
 
-    private static string FormatAverage(TimeSpan d) =>
+    // Sesión media en mm:ss, con las horas sumadas a los minutos (también la usa el Dashboard).
+    internal static string FormatAverage(TimeSpan d) =>
         $"{(int)d.TotalMinutes:D2}:{d.Seconds:D2}";
 }
