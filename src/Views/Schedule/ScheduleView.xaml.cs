@@ -38,6 +38,9 @@ public partial class ScheduleView : UserControl
     private bool _schedAutodjWasEnabled;
     private bool _schedDeckAWasPlaying;
     private bool _schedDeckBWasPlaying;
+    private string _schedDeckAPath = "";
+    private TimeSpan _schedDeckAPosition;
+    private bool _schedBlockAudioLoaded;
     private DateTime _currentDay;
     private readonly DispatcherTimer _timeLineTimer = new() { Interval = TimeSpan.FromSeconds(30) };
     private bool _followingToday = true;
@@ -520,6 +523,8 @@ public partial class ScheduleView : UserControl
                     _schedAutodjWasEnabled = radio.AutoDJ.IsEnabled;
                     _schedDeckAWasPlaying = radio.DeckA.IsPlaying;
                     _schedDeckBWasPlaying = radio.DeckB.IsPlaying;
+                    _schedDeckAPath = radio.DeckA.FilePath;
+                    _schedDeckAPosition = radio.DeckA.Position;
                 }
                 radio.AutoDJ.Disable();
                 if (radio.DeckA.IsPlaying) radio.DeckA.Pause();
@@ -531,10 +536,22 @@ public partial class ScheduleView : UserControl
                 {
                     radio.LoadDeck("A", content);
                     radio.DeckA.Play();
+                    _schedBlockAudioLoaded = true;
                 }
             }
             else
             {
+                // El audio del bloque se detiene y Deck A vuelve a la pista que tenía, donde iba
+                if (_schedBlockAudioLoaded)
+                {
+                    radio.DeckA.Stop();
+                    if (_schedDeckAPath != "")
+                    {
+                        radio.LoadDeck("A", _schedDeckAPath);
+                        radio.DeckA.Seek(_schedDeckAPosition);
+                    }
+                    _schedBlockAudioLoaded = false;
+                }
                 if (_schedDeckAWasPlaying) radio.DeckA.Play();
                 if (_schedDeckBWasPlaying) radio.DeckB.Play();
                 if (_schedAutodjWasEnabled) radio.AutoDJ.Resume();
